@@ -1,0 +1,60 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using FennoVex.elements;
+
+namespace FennoVex.gui
+{
+	/// <summary>
+	/// Interaktionslogik für LayerList.xaml
+	/// </summary>
+	public partial class LayerList : ListView
+	{
+		public LayerList()
+		{
+			InitializeComponent();
+		}
+
+		public static readonly RoutedUICommand NewLayerCommand = new RoutedUICommand("Create a new Layer","New Layer",typeof(LayerList));
+		public static readonly RoutedUICommand DeleteLayerCommand = new RoutedUICommand("Delete selected Layer","Delete Layer",typeof(LayerList));
+		public static readonly RoutedUICommand RenameLayerCommand = new RoutedUICommand("Rename selected Layer","Rename Layer",typeof(LayerList));
+
+		/// <summary>
+		/// Does nothing unless the DataContext is a PixelPatchModel.
+		/// </summary>
+		private void NewLayerCmd_Executed(object sender, ExecutedRoutedEventArgs e) {
+			PixelPatchModel model = this.DataContext as PixelPatchModel;
+			if (model != null) {
+				model.Layers.NewLayer();
+			}
+		}
+		/// <summary>
+		/// Shared by delete and rename: both need a selected layer, and SelectedIndex is -1 when
+		/// nothing is selected.
+		/// </summary>
+		private void LayerSelected_CanExecute(object sender, CanExecuteRoutedEventArgs e) {
+			e.CanExecute = (this.SelectedIndex > -1);
+		}
+		private void DeleteLayerCmd_Executed(object sender, ExecutedRoutedEventArgs e) {
+			Layer selLayer = this.SelectedItem as Layer;
+			PixelPatchModel model = this.DataContext as PixelPatchModel;
+			if (selLayer != null && model != null) {
+				// Only empty layers may be removed, so no element is left pointing at a layer that
+				// is gone.
+				if (!model.IsLayerEmpty(selLayer)) {
+					MessageBox.Show("You cannot delete non empty layers.", "Hint", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+					return;
+				}
+				model.Layers.Remove(selLayer);
+			}
+		}
+		private void RenameLayerCmd_Executed(object sender, ExecutedRoutedEventArgs e) {
+			Layer selLayer = this.SelectedItem as Layer;
+			if (selLayer != null) {
+				string name = TextInputDialog.ShowDialog("Enter new layer name:",selLayer.Name);
+				// A null name means the dialog was cancelled, so the old name stays.
+				if (name != null) selLayer.Name = name;
+			}
+		}
+	}
+}
