@@ -85,6 +85,19 @@ namespace FennoVex
 
             pnlDrawingNG.PixelPatchController = _controller;
            _controller.SelectionChanged += SelectionChangedHandler;
+            _controller.VisualsNeedUpdate += UpdateTable;
+
+            // The views get their models: the tabs the model, the property panels the controller,
+            // and the background image panel whichever image the model holds after New or Load.
+            tabCtrlElements.DataContext = _controller.Model;
+            propElem.DataContext = _controller;
+            propMult.DataContext = _controller;
+            propBGImage.SetBinding(DataContextProperty, new System.Windows.Data.Binding("BackgroundImage") { Source = _controller.Model });
+            cbPatchTestRun.DataContext = _controller.PatchTestModel;
+            cbNetIFs.DataContext = _controller.Model;
+            cbNetIFs.ItemsSource = NETIF_LIST;
+            nudGridSize.Minimum = Constants.GRID_SIZE_MIN;
+            nudGridSize.Maximum = Constants.GRID_SIZE_MAX;
 
             // The Finished event is marshalled back to the UI thread, because it touches controls
             // and opens a window. The refresh button is re-enabled here, which pairs with it being
@@ -640,12 +653,44 @@ namespace FennoVex
             miTableView.IsChecked = false;
         }
 
+        /// <summary>
+        /// Shows a table of the model's elements in the row under the drawing panel.
+        /// </summary>
         private void TableViewCheckedHandler(Object sender, RoutedEventArgs e)
         {
+            _currentTable = new ElementTable();
+            _currentTable.DataContext = _controller.Model;
+            UpdateTable(this);
+            _currentTable.SelectedElement = _controller.Model.SelectedElement;
+            pnlTable.Children.Add(_currentTable);
+            rowTable.Height = new GridLength(_lastHeight);
+            pnlTable.Visibility = Visibility.Visible;
         }
 
+        /// <summary>
+        /// Removes the table; its height is kept for the next time it is shown.
+        /// </summary>
         private void TableViewUncheckedHandler(Object sender, RoutedEventArgs e)
         {
+            _lastHeight = rowTable.ActualHeight;
+            pnlTable.Children.Remove(_currentTable);
+            _currentTable = null;
+            pnlTable.Visibility = Visibility.Collapsed;
+            rowTable.Height = GridLength.Auto;
+        }
+
+        /// <summary>
+        /// Refills the shown table with the model's elements, keyed by name.
+        /// </summary>
+        private void UpdateTable(object sender)
+        {
+            if (_currentTable == null)
+                return;
+            ElementNameDictionary names = new ElementNameDictionary();
+            foreach (ElementComponent comp in _controller.Model.Components)
+                foreach (Element el in comp.Elements)
+                    names.AddElement(el);
+            _currentTable.lv.ItemsSource = names;
         }
 
         #endregion Table Menu
@@ -660,6 +705,8 @@ namespace FennoVex
 
         private void SelectionChangedHandler(Object sender)
         {
+            if (_currentTable != null)
+                _currentTable.SelectedElement = _controller.Model.SelectedElement;
             if (_controller.Model.IsSelectionEmpty)
             {
                 // With nothing selected, the background image properties are shown. A single
@@ -697,8 +744,8 @@ namespace FennoVex
 
         internal void ShowElementLibrary(bool show)
         {
-            // Passing true selects tab index 1, which is the Display tab in this window's XAML.
-            // Passing false selects index 0, the Library tab.
+            // Passing true selects tab index 1, the Library tab in this window's XAML.
+            // Passing false selects index 0, the Used tab.
             if (show)
                 tabCtrlElements.SelectedIndex = 1;
             else

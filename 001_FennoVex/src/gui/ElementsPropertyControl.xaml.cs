@@ -47,6 +47,7 @@ namespace FennoVex.gui {
                     tbType.Text = el.TypeName;
                     tbType.ToolTip = el.TypeName;
                     cbLayer.SelectedItem = el.Layer;
+                    colFill.Color = el.FillColor;
 
                     cbMode.SelectedItem = el.AddressingMode;
 

@@ -53,7 +53,7 @@ namespace FennoVex.gui
 			if (selLayer != null) {
 				string name = TextInputDialog.ShowDialog("Enter new layer name:",selLayer.Name);
 				// A null name means the dialog was cancelled, so the old name stays.
-				if (name != null) selLayer.Name = name;
+				if (name != null) ((Window1)Application.Current.MainWindow)._controller.RenameLayer(selLayer, name);
 			}
 		}
 	}
