@@ -103,9 +103,8 @@ namespace FennoVex.elements
 
                 // A missing MaximumFramerate element casts to null and falls back to 40.
                 _maxFramerate           = (int?)xmlNode.Element("MaximumFramerate") ?? 40;
-                // The text is upper-cased before parsing, so it matches the enum member names
-                // whatever case the file uses.
-                _ledType                = (LEDType)Enum.Parse(typeof(LEDType), xmlNode.Element("LEDType").Value.ToUpper() );
+                // The enum member names are matched ignoring case.
+                _ledType                = (LEDType)Enum.Parse(typeof(LEDType), xmlNode.Element("LEDType").Value, true );
 
                 _grabbingLEDs       = new LinkedList<GrabbingLED>();
                 GrabbingLED led;
