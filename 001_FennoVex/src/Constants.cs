@@ -16,11 +16,9 @@ namespace FennoVex
         #region file and path constants
 
         /// <summary>
-        /// Assumes the command line starts with the executable path wrapped in double quotes; it
-        /// takes everything between the first quote and the next one. An unquoted path makes
-        /// IndexOf return -1 and Substring throw while the class is initialised.
+        /// The executable's path, taken from the entry assembly's location.
         /// </summary>
-        internal static string EXECUTABLE_PATH = Environment.CommandLine.Substring(1, Environment.CommandLine.IndexOf('\"', 1) - 1); // gets the executable path from commandline
+        internal static string EXECUTABLE_PATH = Assembly.GetEntryAssembly().Location;
         /// <summary>
         /// Strips the file name by cutting at the last directory separator, so EXECUTABLE_PATH must
         /// contain at least one separator.
