@@ -22,10 +22,10 @@ namespace FennoVex
     /// </summary>
     const int AGING_TIME = 10;
     /// <summary>
-    /// Every per-universe array is indexed by universe number, so only universes 0 to 2558 fit; a
-    /// patched universe at or above 2559 would overrun these arrays.
+    /// Every per-universe array is indexed by universe number, so it holds universes 0 to
+    /// Constants.MAX_UNIVERSE.
     /// </summary>
-    const int UNIVERSES_MAX = 2559;
+    const int UNIVERSES_MAX = Constants.MAX_UNIVERSE + 1;
     #endregion
 
     #region fields

@@ -67,7 +67,7 @@ namespace FennoVex
 
         //DMX summaries:
 
-        private int[] _dmxChannelsElementCount = new int[2559 * 512 + 1];
+        private int[] _dmxChannelsElementCount = new int[(Constants.MAX_UNIVERSE + 1) * 512 + 1];
         private bool[] _dmxUniversesMoreElements = new bool[512 * 5];
         private bool[] _dmxUniversesUsed = new bool[512 * 5];
 
@@ -1894,9 +1894,9 @@ namespace FennoVex
         internal UniversePixelPatch[] GetUniversePixelPatches(AbstractSourceResolution res, bool includeInvalid = false)
         {
             List<PatchedPixel> pix = GetPixelPatch(res, includeInvalid);
-            // The patch has one slot per universe from 0 to 2558. Pixels in universes outside that
-            // range are grouped but never stored.
-            UniversePixelPatch[] result = new UniversePixelPatch[2559];
+            // The patch has one slot per universe from 0 to MAX_UNIVERSE. Pixels in universes outside
+            // that range are grouped but never stored.
+            UniversePixelPatch[] result = new UniversePixelPatch[Constants.MAX_UNIVERSE + 1];
             int lastUniverse = -1;
             int maxChannel = 0;
             LinkedList<PatchedPixel> currentUniverse = null;

@@ -166,9 +166,9 @@ namespace FennoVex
 
                 #region sorting elements into lists
                 Log.WriteLine("sorting elements into universes");
-                // Indexed directly by universe, so only universes 0 to 2558 are valid. Anything
+                // Indexed directly by universe, so universes 0 to MAX_UNIVERSE are valid. Anything
                 // higher throws and the whole run ends up in the catch.
-                List<Element>[] universeToElement = new List<Element>[2559];
+                List<Element>[] universeToElement = new List<Element>[Constants.MAX_UNIVERSE + 1];
                 foreach(ElementComponent c in _model.Components)
                 {
                     foreach (Element e in c.Elements)
