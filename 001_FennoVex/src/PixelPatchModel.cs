@@ -1198,7 +1198,7 @@ namespace FennoVex
                     // The start address is clamped to the range 1..512 instead of wrapping into a
                     // neighbouring universe. Start 500 with +20 becomes 512, and start 3 with -5
                     // becomes 1.
-                    if (deltaChannel < 0 && el.StartAddress < Math.Abs(deltaChannel))
+                    if (deltaChannel < 0 && el.StartAddress <= Math.Abs(deltaChannel))
                         el.StartAddress = 1;
                     else if (deltaChannel > 0 && el.StartAddress + deltaChannel > 512)
                         el.StartAddress = 512;
