@@ -1375,8 +1375,10 @@ namespace FennoVex
                     }
                     else
                     {
+                        int channel = pl.Element.StartAddress;
                         pl.Element.Predecessor = null;
                         pl.Element.AddressingMode = AddressingModes.Fixed;
+                        pl.Element.StartAddress = channel;
                     }
                 }
                 llPredecessor = null;
