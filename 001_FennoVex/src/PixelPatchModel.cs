@@ -684,7 +684,8 @@ namespace FennoVex
             result.Universe = uni;
             result.StartAddress = address;
             result.AddressingMode = addr;
-            result.Layer = _layers.GetLayerByID(layerID);
+            // A pasted element whose layer is not in this patch goes onto the selected layer.
+            result.Layer = _layers.FirstOrDefault(ly => ly.ID == layerID) ?? _selectedLayer;
             if (fCol != null) result.FillColor = (Media.Color)fCol;
             if (oCol != null) result.OutlineColor = (Media.Color)oCol;
             // Only Relative elements that name a predecessor keep a link request. The link is
