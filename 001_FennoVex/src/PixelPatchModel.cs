@@ -1226,13 +1226,12 @@ namespace FennoVex
                 }
             }
             // Links are rebuilt between the copies, so duplicated chains point into the
-            // duplicates. A predecessor outside the selection is missing from the dictionary, and
-            // that lookup throws.
+            // duplicates. A predecessor outside the selection was not duplicated and is not linked.
             foreach (ElementComponent ec in _selectedComponents)
             {
                 foreach (Element el in ec.Elements)
                 {
-                    if (el.AddressingMode == AddressingModes.Relative && el.Predecessor != null)
+                    if (el.AddressingMode == AddressingModes.Relative && el.Predecessor != null && names.ContainsKey(el.Predecessor.Name))
                     {
                         string refName = el.Predecessor.Name;
                         string name = el.Name;
