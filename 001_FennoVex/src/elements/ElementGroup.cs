@@ -191,6 +191,7 @@ namespace FennoVex.elements {
             ElementGroup newGroup = new ElementGroup();
             newGroup._rotation = this._rotation;
             newGroup._position = this._position;
+            newGroup._selected = this._selected;
             ElementComponent compCopy;
             foreach (ElementComponent comp in _components) {
                 compCopy = comp.Copy();
