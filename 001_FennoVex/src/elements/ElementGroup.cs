@@ -168,7 +168,10 @@ namespace FennoVex.elements {
         private void updatePos(Element el) {
             // Position muss insofern korrigiert werden,
             // dass das Element ohne Rotation auf die Position
-            // verweist.
+            // verweist. The first element gives the starting point.
+            if (_elements.Count == 1) {
+                _position = el.Position;
+            }
             _position.X = Math.Min(_position.X, el.Position.X);
             _position.Y = Math.Min(_position.Y, el.Position.Y);
         }
