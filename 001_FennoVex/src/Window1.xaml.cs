@@ -811,7 +811,7 @@ namespace FennoVex
                     eArgs.NewValue = currSize - 50;
                 else if (currSize > 50)
                     eArgs.NewValue = 50;
-                else if (currSize > 31.5)
+                else if (currSize > 31.25)
                     eArgs.NewValue = 31.25;
                 else if (currSize > 25)
                     eArgs.NewValue = 25;
