@@ -72,7 +72,7 @@ namespace FennoVex.gui.drawingpanel
 			db.Viewport = new Rect(0,0,10.0,10.0);
 			db.AlignmentX = AlignmentX.Left;
 			db.AlignmentY = AlignmentY.Top;
-			db.Transform = new TranslateTransform(0,0);
+			db.Transform = _transTl;
 			_brushGrid = db;
 		}
 
