@@ -584,8 +584,8 @@ namespace FennoVex.streamexport
             _fileExtension  = Path.GetExtension(_firstImagePath);
 
             // The lazy prefix with greedy trailing digits takes all final digits as the number,
-            // e.g. "shot_0042" gives prefix "shot_" and 42.
-            Regex digitsInFilename = new Regex(@"\A(.+?)(\d+)\Z");
+            // e.g. "shot_0042" gives prefix "shot_" and 42, "0042" an empty prefix and 42.
+            Regex digitsInFilename = new Regex(@"\A(.*?)(\d+)\Z");
             Match parts = digitsInFilename.Match(filename);
             if (!parts.Success)
             {
