@@ -636,12 +636,12 @@ namespace FennoVex.streamexport
 
         #region convert colors
         /// <summary>
-        /// Integer luma weights summing to 256 (29 + 150 + 76) for blue, green and red, shifted
-        /// right by 8; white 255 stays 255.
+        /// Integer luma weights summing to 256 (76 + 150 + 29) for red, green and blue in memory
+        /// order, shifted right by 8; white 255 stays 255.
         /// </summary>
         static byte ConvertRGBToMonochrome(byte[] frameBuffer, int pos)
         {
-            return (byte)((frameBuffer[pos] * 0x1d + frameBuffer[pos + 1] * 0x96 + frameBuffer[pos + 2] * 0x4c) >> 8);
+            return (byte)((frameBuffer[pos] * 0x4c + frameBuffer[pos + 1] * 0x96 + frameBuffer[pos + 2] * 0x1d) >> 8);
         }
 
         /// <summary>
@@ -649,7 +649,7 @@ namespace FennoVex.streamexport
         /// </summary>
         static byte ConvertBGRToMonochrome(byte[] frameBuffer, int pos)
         {
-            return (byte)((frameBuffer[pos + 2] * 0x1d + frameBuffer[pos + 1] * 0x96 + frameBuffer[pos] * 0x4c) >> 8);
+            return (byte)((frameBuffer[pos + 2] * 0x4c + frameBuffer[pos + 1] * 0x96 + frameBuffer[pos] * 0x1d) >> 8);
         }
 
         /// <summary>
@@ -657,12 +657,12 @@ namespace FennoVex.streamexport
         /// </summary>
         static ushort ConvertRGB16ToMonochrome16(ushort[] frameBuffer, int pos)
         {
-            return (ushort)((frameBuffer[pos] * 0x1d + frameBuffer[pos + 1] * 0x96 + frameBuffer[pos + 2] * 0x4c) >> 8);
+            return (ushort)((frameBuffer[pos] * 0x4c + frameBuffer[pos + 1] * 0x96 + frameBuffer[pos + 2] * 0x1d) >> 8);
         }
 
         static ushort ConvertBGR16ToMonochrome16(ushort[] frameBuffer, int pos)
         {
-            return (ushort)((frameBuffer[pos + 2] * 0x1d + frameBuffer[pos + 1] * 0x96 + frameBuffer[pos] * 0x4c) >> 8);
+            return (ushort)((frameBuffer[pos + 2] * 0x4c + frameBuffer[pos + 1] * 0x96 + frameBuffer[pos] * 0x1d) >> 8);
         
         }
         #endregion
