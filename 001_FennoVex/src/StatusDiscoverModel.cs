@@ -76,7 +76,7 @@ namespace FennoVex
         #region privates
         private double _progress = 0;
         private string _currentMessage = String.Empty;
-        private string _viewProperty = String.Empty;
+        private string _viewProperty = GENERAL_STATE;
         #endregion
 
         #region control
