@@ -677,7 +677,7 @@ namespace FennoVex
                 // The live view clears the selection and stops any running patch test.
                 case DrawingView.Live:
                     ClearSelection();
-                    _patchTest.StopTesting();
+                    _patchTest.IsActive = false;
                     break;
 
                 case DrawingView.Select:
