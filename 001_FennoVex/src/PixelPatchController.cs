@@ -120,6 +120,7 @@ namespace FennoVex
             // views are notified, so the views read the new summary.
             _model.UpdateDMXSummary();
             NotifyVisualUpdate();
+            NotifySelectionChanged();
 
             // User will get element library since new layout is empty
             _wnd.ShowElementLibrary(true);
@@ -137,6 +138,7 @@ namespace FennoVex
             _model.Load(fileName);
             _model.UpdateDMXSummary();
             NotifyVisualUpdate();
+            NotifySelectionChanged();
 
             _wnd.ShowElementLibrary(false);
             _wnd.pnlDrawingNG.ZoomFit();
@@ -284,8 +286,8 @@ namespace FennoVex
 
             el.AddressingMode = AddressingModes.Relative;
             el.Predecessor = predecessor;
-            // The selection is cleared after linking, and SelectionChanged is not raised here.
-            _model.ClearSelection();
+            // The selection is cleared after linking.
+            ClearSelection();
 
             _model.UpdateDMXSummary();
             NotifyVisualUpdate();
@@ -577,6 +579,7 @@ namespace FennoVex
                 _model.ClipboardPaste();
                 _model.UpdateDMXSummary();
                 NotifyVisualUpdate();
+                NotifySelectionChanged();
             }
         }
 
@@ -589,6 +592,7 @@ namespace FennoVex
             _model.ClipboardCut();
             _model.UpdateDMXSummary();
             NotifyVisualUpdate();
+            NotifySelectionChanged();
         }
 
         /// <summary>
