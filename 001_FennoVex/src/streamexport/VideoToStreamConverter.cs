@@ -133,15 +133,15 @@ namespace FennoVex.streamexport {
             }
             finally {
                 if (sourceFilter != null) {
-                    Marshal.ReleaseComObject(sourceFilter);
+                    if (Marshal.IsComObject(sourceFilter)) Marshal.ReleaseComObject(sourceFilter);
                     sourceFilter = null;
                 }
                 if (sampleGrabber != null) {
-                    Marshal.ReleaseComObject(sampleGrabber);
+                    if (Marshal.IsComObject(sampleGrabber)) Marshal.ReleaseComObject(sampleGrabber);
                     sampleGrabber = null;
                 }
                 if (nullRenderer != null) {
-                    Marshal.ReleaseComObject(nullRenderer);
+                    if (Marshal.IsComObject(nullRenderer)) Marshal.ReleaseComObject(nullRenderer);
                     nullRenderer = null;
                 }
             }
@@ -167,7 +167,7 @@ namespace FennoVex.streamexport {
                 found = type[0].majorType == MediaType.Video || type[0].majorType == MediaType.Stream;
             }
             finally {
-                Marshal.ReleaseComObject(enumType);
+                if (Marshal.IsComObject(enumType)) Marshal.ReleaseComObject(enumType);
             }
 
             DsUtils.FreeAMMediaType(type[0]);
@@ -213,9 +213,9 @@ namespace FennoVex.streamexport {
             _videoWidth = videoInfoHeader.BmiHeader.Width;
             // A positive height means a bottom-up RGB bitmap, which BufferCB's row flip relies on.
             _videoHeight = videoInfoHeader.BmiHeader.Height;
-            // Width is rounded up to a multiple of 8, then multiplied by bytes per pixel. For
-            // example, width 1366 becomes 1368 and gives a stride of 4104, while 640 gives 1920.
-            _stride = ((_videoWidth % 8 == 0) ? _videoWidth : (_videoWidth - (_videoWidth % 8) + 8)) * (videoInfoHeader.BmiHeader.BitCount / 8);
+            // RGB rows are padded to a multiple of 4 bytes. For example, width 1366 gives a stride
+            // of 4100, while 640 gives 1920.
+            _stride = ((_videoWidth * videoInfoHeader.BmiHeader.BitCount / 8) + 3) & ~3;
 
             DsUtils.FreeAMMediaType(mediaType);
             mediaType = null;
@@ -237,7 +237,7 @@ namespace FennoVex.streamexport {
             }
 
             if (_filterGraph != null) {
-                Marshal.ReleaseComObject(_filterGraph);
+                if (Marshal.IsComObject(_filterGraph)) Marshal.ReleaseComObject(_filterGraph);
                 _filterGraph = null;
             }
 
@@ -360,7 +360,7 @@ namespace FennoVex.streamexport {
         /// called.
         /// </summary>
         public int SampleCB(double SampleTime, IMediaSample pSample) {
-            Marshal.ReleaseComObject(pSample);
+            if (Marshal.IsComObject(pSample)) Marshal.ReleaseComObject(pSample);
             return 0;
         }
 
