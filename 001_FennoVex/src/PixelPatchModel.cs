@@ -67,7 +67,7 @@ namespace FennoVex
 
         //DMX summaries:
 
-        private int[] _dmxChannelsElementCount = new int[2559 * 512 + 1];
+        private int[] _dmxChannelsElementCount = new int[(Constants.MAX_UNIVERSE + 1) * 512 + 1];
         private bool[] _dmxUniversesMoreElements = new bool[512 * 5];
         private bool[] _dmxUniversesUsed = new bool[512 * 5];
 
@@ -684,7 +684,8 @@ namespace FennoVex
             result.Universe = uni;
             result.StartAddress = address;
             result.AddressingMode = addr;
-            result.Layer = _layers.GetLayerByID(layerID);
+            // A pasted element whose layer is not in this patch goes onto the selected layer.
+            result.Layer = _layers.FirstOrDefault(ly => ly.ID == layerID) ?? _selectedLayer;
             if (fCol != null) result.FillColor = (Media.Color)fCol;
             if (oCol != null) result.OutlineColor = (Media.Color)oCol;
             // Only Relative elements that name a predecessor keep a link request. The link is
@@ -1198,7 +1199,7 @@ namespace FennoVex
                     // The start address is clamped to the range 1..512 instead of wrapping into a
                     // neighbouring universe. Start 500 with +20 becomes 512, and start 3 with -5
                     // becomes 1.
-                    if (deltaChannel < 0 && el.StartAddress < Math.Abs(deltaChannel))
+                    if (deltaChannel < 0 && el.StartAddress <= Math.Abs(deltaChannel))
                         el.StartAddress = 1;
                     else if (deltaChannel > 0 && el.StartAddress + deltaChannel > 512)
                         el.StartAddress = 512;
@@ -1225,13 +1226,12 @@ namespace FennoVex
                 }
             }
             // Links are rebuilt between the copies, so duplicated chains point into the
-            // duplicates. A predecessor outside the selection is missing from the dictionary, and
-            // that lookup throws.
+            // duplicates. A predecessor outside the selection was not duplicated and is not linked.
             foreach (ElementComponent ec in _selectedComponents)
             {
                 foreach (Element el in ec.Elements)
                 {
-                    if (el.AddressingMode == AddressingModes.Relative && el.Predecessor != null)
+                    if (el.AddressingMode == AddressingModes.Relative && el.Predecessor != null && names.ContainsKey(el.Predecessor.Name))
                     {
                         string refName = el.Predecessor.Name;
                         string name = el.Name;
@@ -1375,8 +1375,10 @@ namespace FennoVex
                     }
                     else
                     {
+                        int channel = pl.Element.StartAddress;
                         pl.Element.Predecessor = null;
                         pl.Element.AddressingMode = AddressingModes.Fixed;
+                        pl.Element.StartAddress = channel;
                     }
                 }
                 llPredecessor = null;
@@ -1894,9 +1896,9 @@ namespace FennoVex
         internal UniversePixelPatch[] GetUniversePixelPatches(AbstractSourceResolution res, bool includeInvalid = false)
         {
             List<PatchedPixel> pix = GetPixelPatch(res, includeInvalid);
-            // The patch has one slot per universe from 0 to 2558. Pixels in universes outside that
-            // range are grouped but never stored.
-            UniversePixelPatch[] result = new UniversePixelPatch[2559];
+            // The patch has one slot per universe from 0 to MAX_UNIVERSE. Pixels in universes outside
+            // that range are grouped but never stored.
+            UniversePixelPatch[] result = new UniversePixelPatch[Constants.MAX_UNIVERSE + 1];
             int lastUniverse = -1;
             int maxChannel = 0;
             LinkedList<PatchedPixel> currentUniverse = null;
