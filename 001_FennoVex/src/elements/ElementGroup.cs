@@ -168,7 +168,10 @@ namespace FennoVex.elements {
         private void updatePos(Element el) {
             // Position muss insofern korrigiert werden,
             // dass das Element ohne Rotation auf die Position
-            // verweist.
+            // verweist. The first element gives the starting point.
+            if (_elements.Count == 1) {
+                _position = el.Position;
+            }
             _position.X = Math.Min(_position.X, el.Position.X);
             _position.Y = Math.Min(_position.Y, el.Position.Y);
         }
@@ -191,6 +194,7 @@ namespace FennoVex.elements {
             ElementGroup newGroup = new ElementGroup();
             newGroup._rotation = this._rotation;
             newGroup._position = this._position;
+            newGroup._selected = this._selected;
             ElementComponent compCopy;
             foreach (ElementComponent comp in _components) {
                 compCopy = comp.Copy();
