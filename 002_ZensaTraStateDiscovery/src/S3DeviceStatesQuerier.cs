@@ -396,9 +396,9 @@ namespace ZensaTra.StateDiscovery
             if (State == FragmentedReplyState.Locked) return; //can't happen without bug
             else if (State == FragmentedReplyState.Completed) State = FragmentedReplyState.Error; //can't happen unless a bug
             if (State == FragmentedReplyState.Error) return;
-            // Fragment indexes must strictly rise; a duplicate or out-of-order fragment spoils the
-            // whole reply.
-            if (pkt.FragmentIndex <= _lastFragmentIndex || pkt.Data == null || pkt.Data.Length == 0)
+            // Fragment indexes must run 0, 1, 2, ... without a gap; a lost, repeated or out-of-order
+            // fragment spoils the whole reply.
+            if (pkt.FragmentIndex != _lastFragmentIndex + 1 || pkt.Data == null || pkt.Data.Length == 0)
             {
                 State = FragmentedReplyState.Error;
                 return;
@@ -407,7 +407,7 @@ namespace ZensaTra.StateDiscovery
             _lastFragmentIndex = pkt.FragmentIndex;
             _buffer.Write(pkt.Data, 0, pkt.Data.Length);
             // Completes on the fragment whose index is NumFragments - 1; e.g. three fragments end
-            // at index 2. Skipped middle indexes are not detected.
+            // at index 2.
             if (_lastFragmentIndex == _nrOfFragments - 1) //final packet that was expected
                 State = FragmentedReplyState.Completed;
         }

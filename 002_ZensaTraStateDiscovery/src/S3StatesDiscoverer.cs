@@ -4,8 +4,8 @@ using System.Net;
 using System.Linq;
 using System.Threading;
 using System.Collections.Generic;
-using ZensaTra.Network.RenteTia;
-using ZensaTra.Network.RenteTia.Packets;
+using ZensaTra.Network.SchnickSchnackNet;
+using ZensaTra.Network.SchnickSchnackNet.Packets;
 using ZensaTra.StateDiscovery.model;
 
 namespace ZensaTra.StateDiscovery {
@@ -21,7 +21,7 @@ namespace ZensaTra.StateDiscovery {
         private Dictionary<IPAddress, S3Node> _dicNodes;
         private IPAddress _localIP;
         private bool _isLogging;
-        private RenteTia _s3net;
+        private SchnickSchnackNet _s3net;
         private List<S3DeviceStatesQuerier> _lQueriers;
         private AutoResetEvent _evWaitFinished;
         
@@ -72,9 +72,8 @@ namespace ZensaTra.StateDiscovery {
             this._dicNodes.Clear();
             this.DiscoverNodes();
             this.NotifyProgress(5, "querying states from nodes");
-            // A node is dropped when its major version is below 3 or its revision is below 531,
-            // each tested on its own, so 4.0.100 is dropped as well.
-            S3Node[] discoverNodes = _dicNodes.Values.Where(node => ((node.FirmwareVersionMajor < 3) || (node.FirmwareVersionRevision < 531))).ToArray();
+            // A node is dropped when its firmware version (major, minor, revision) is below 3.0.531.
+            S3Node[] discoverNodes = _dicNodes.Values.Where(node => new Version(node.FirmwareVersionMajor, node.FirmwareVersionMinor, node.FirmwareVersionRevision) < new Version(3, 0, 531)).ToArray();
             for (int i = 0; i < discoverNodes.Length; i++) {
                 _dicNodes.Remove(discoverNodes[i].IP);
             }
@@ -121,7 +120,7 @@ namespace ZensaTra.StateDiscovery {
         /// attached, so late ones are lost.
         /// </summary>
         private void DiscoverNodes() {
-            this._s3net = new RenteTia(_localIP, true, false);
+            this._s3net = new SchnickSchnackNet(_localIP, true, false);
             this._s3net.PacketReceivedEvent += PacketReceivedHandler;
             for (int i = 0; i < DISCOVER_RETRIES; i++) {
                 NotifyProgress(5.0*i/DISCOVER_RETRIES, "searching network nodes");
