@@ -173,7 +173,7 @@ namespace FennoVex.gui.drawingpanel
                         Rect r = def.OutlineRectangle;
                         // The definition's rectangle is relative to the element, so it is moved to
                         // the element's position.
-                        r.Offset(el.Position);
+                        r.Offset((Vector)el.Position);
 
                         using (DrawingContext dc = visual.RenderOpen()) {
                             dc.DrawRectangle(null, PEN_FIXED_ADDRESS, r);
