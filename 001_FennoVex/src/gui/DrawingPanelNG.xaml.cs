@@ -128,8 +128,8 @@ namespace FennoVex.gui
             {
                 _controller = value;
                 _model = value.Model;
-                _drawingSpace.DataContext = _model;
                 _testBars.DataContext = value.PatchTestModel;
+                _drawingSpace.DataContext = _model;
                 _cbViewProperty.DataContext = value.StatusDiscoverModel;
                 _resolutions.PixelPatchModel = _model;
                 _elements.PixelPatchController = value;
