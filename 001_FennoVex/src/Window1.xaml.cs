@@ -95,7 +95,7 @@ namespace FennoVex
             propBGImage.SetBinding(DataContextProperty, new System.Windows.Data.Binding("BackgroundImage") { Source = _controller.Model });
             cbPatchTestRun.DataContext = _controller.PatchTestModel;
             cbNetIFs.DataContext = _controller.Model;
-            cbNetIFs.ItemsSource = NETIF_LIST;
+            cbNetIFs.ItemsSource = ZensaTra.Network.NetIF.GetInterfaces();
             nudGridSize.Minimum = Constants.GRID_SIZE_MIN;
             nudGridSize.Maximum = Constants.GRID_SIZE_MAX;
 
