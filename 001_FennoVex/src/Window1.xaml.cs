@@ -686,10 +686,10 @@ namespace FennoVex
         {
             if (_currentTable == null)
                 return;
-            ElementNameDictionary names = new ElementNameDictionary();
+            var names = new System.Collections.Generic.SortedDictionary<string, Element>();
             foreach (ElementComponent comp in _controller.Model.Components)
                 foreach (Element el in comp.Elements)
-                    names.AddElement(el);
+                    names.Add(el.Name, el);
             _currentTable.lv.ItemsSource = names;
         }
 
