@@ -54,6 +54,17 @@ namespace FennoVex
         }
 
         /// <summary>
+        /// Closing this window without Accept or Decline closes the hidden main window too, so the
+        /// program ends. After Decline the closed main window is no longer the main window.
+        /// </summary>
+        private void ClosedHandler(object sender, EventArgs e)
+        {
+            Window1 win = Application.Current.MainWindow as Window1;
+            if (win != null && win.Visibility != Visibility.Visible)
+                win.DirectClose();
+        }
+
+        /// <summary>
         /// Reads a stored serial from the first line of ppsettings.txt. A missing or unreadable
         /// file leaves it empty, and only the serial input is offered.
         /// </summary>
