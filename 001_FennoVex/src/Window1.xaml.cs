@@ -87,8 +87,10 @@ namespace FennoVex
            _controller.SelectionChanged += SelectionChangedHandler;
             _controller.VisualsNeedUpdate += UpdateTable;
 
-            // The views get their models: the tabs the model, the property panels the controller,
-            // and the background image panel whichever image the model holds after New or Load.
+            // The views get their models: the edit menu the undo steps' names, the tabs the model,
+            // the property panels the controller, and the background image panel whichever image
+            // the model holds after New or Load.
+            miEdit.DataContext = _controller.UndoManager;
             tabCtrlElements.DataContext = _controller.Model;
             propElem.DataContext = _controller;
             propMult.DataContext = _controller;
