@@ -5,7 +5,6 @@ using FennoVex.elements;
 using FennoVex.helper;
 using FennoVex.resolutions;
 using FennoVex.gui.definitions;
-using tpn;
 
 namespace FennoVex {
 	/// <summary>

@@ -3,7 +3,6 @@ using FennoVex.elements;
 using FennoVex.gui;
 using FennoVex.gui.definitions;
 using FennoVex.helper;
-using FennoVex.globals;
 using FennoVex.resolutions;
 
 namespace FennoVex

@@ -190,7 +190,7 @@ namespace FennoVex
                 {
                     // Only DMX-in ports that report at least one device are mapped. The cast
                     // relies on those ports being S3DPBPort.
-                    foreach (S3DPBPort port in node.Ports.Where(p => p.PortMode == S3Port.S3PortMode.DpbDmxIn && ((S3DPBPort)p).DeviceCount > 0))
+                    foreach (S3DPBPort port in node.Ports.Where(p => p.PortMode == S3Port.S3PortMode.DPB && ((S3DPBPort)p).DeviceCount > 0))
                     {
                         Log.WriteLine(" - mapping devices on " + node.IP.ToString() + " - " + port.PortNumber);
 

@@ -8,15 +8,10 @@ using FennoVex.elements;
 using FennoVex.enums;
 using FennoVex.gui;
 using FennoVex.gui.definitions;
-using FennoVex.gui.panel;
 using FennoVex.helper;
-using FennoVex.test;
-using ZensaTra.Effect;
 using ZensaTra.GuiComponents.ColorPicker;
 using ZensaTra.GuiComponents.Numeric;
 using Microsoft.Win32;
-using FennoVex.gui.properties;
-using FennoVex.model;
 using FennoVex.streamexport;
 
 namespace FennoVex

@@ -486,7 +486,7 @@ namespace FennoVex.elements
                         {
                             if (_selected)
                             {
-                                dc.DrawGeometry(_brFill, DrawingPanelNG.SELECTION_PEN, _outline);
+                                dc.DrawGeometry(_brFill, Constants.SELECTION_PEN, _outline);
                             }
                             else
                             {
@@ -499,7 +499,7 @@ namespace FennoVex.elements
                             r.Offset((Vector)_pos);
 
                             if (_selected)
-                                dc.DrawRectangle(_brFill, DrawingPanelNG.SELECTION_PEN, r);
+                                dc.DrawRectangle(_brFill, Constants.SELECTION_PEN, r);
                             else
                                 dc.DrawRectangle(_brFill, Constants.OUTLINE_PEN, r);
                         }

@@ -1,6 +1,5 @@
 using System;
 using ZensaTra.Patch;
-using ZensaTra.gui.components;
 using System.ComponentModel;
 using System.Xml;
 using System.Windows;

@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using ZensaTra.GuiComponents.Numeric;
-using DrabeTorPixelPatch.drawings;
 using FennoVex.elements;
 using FennoVex.enums;
 using System.ComponentModel;

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using DrabeTorPixelPatch.drawings;
 using FennoVex.elements;
 
 namespace FennoVex.gui {

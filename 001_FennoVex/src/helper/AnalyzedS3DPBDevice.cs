@@ -1,5 +1,4 @@
 using FennoVex.elements;
-using FennoVex.visualcomponents.upload;
 using ZensaTra.StateDiscovery.model;
 
 namespace FennoVex.helper

@@ -12,8 +12,6 @@ using System.Windows.Media.Imaging;
 using ZensaTra.Patch;
 using ZensaTra.StreamingFile;
 
-using FennoVex.pixelpatch;
-using FennoVex.setup;
 using FennoVex.resolutions;
 
 namespace FennoVex.streamexport

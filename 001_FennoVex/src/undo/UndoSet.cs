@@ -2,8 +2,6 @@ using System.Windows;
 
 using ZensaTra.Patch;
 
-using FennoVex.pixelpatch;
-using FennoVex.insertmodel;
 using FennoVex.resolutions;
 
 namespace FennoVex.undo

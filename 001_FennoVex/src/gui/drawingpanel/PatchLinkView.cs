@@ -4,7 +4,6 @@ using System.Windows.Media;
 
 using ZensaTra.GuiComponents.Helper;
 using FennoVex.elements;
-using FennoVex.library;
 using FennoVex.enums;
 
 namespace FennoVex.gui.drawingpanel
