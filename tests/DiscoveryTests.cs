@@ -10,7 +10,9 @@ using ZensaTra.StateDiscovery.model;
 
 namespace PixelPatch.Tests {
     // Discovery through the network replacement against stand-in nodes on loopback, on a port of
-    // its own. Only this class sets SchnickSchnackNet.Port (xunit runs one class's tests in turn).
+    // its own. The classes that set SchnickSchnackNet.Port share the "Stand-in nodes" collection,
+    // so that xunit runs them in turn.
+    [Collection("Stand-in nodes")]
     public class DiscoveryTests {
         private const string NODES = @"<Nodes>
   <S3Node Type='S3-Node4' FirmwareVersion='4.0.100'>

@@ -1,76 +1,73 @@
-using System;
-using System.Collections.Generic;
 using System.Linq;
-using System.Text;
+using System.Net;
 using System.Windows.Media;
 using System.Xml.Linq;
+using S3NodeStandIn;
 using Xunit;
+using ZensaTra.Network.SchnickSchnackNet;
 using ZensaTra.StateDiscovery;
 using ZensaTra.StateDiscovery.model;
 using ZensaTra.StateDiscovery.state;
 
-namespace PixelPatch.Tests
-{
+namespace PixelPatch.Tests {
     /// <summary>
-    /// The rule file the program ships (001_FennoVex/DefaultStateDefines.xml) rates devices.
+    /// The rule file the program ships (001_FennoVex/DefaultStateDefines.xml) rates the devices a
+    /// discovery finds on stand-in nodes.
     /// </summary>
-    public class StateRatingTests
-    {
+    [Collection("Stand-in nodes")]
+    public class StateRatingTests {
         private const string RULE_FILE = "DefaultStateDefines.xml";
 
-        private static Color FileColor(string element, string id)
-        {
-            XElement el = XDocument.Load(RULE_FILE).Descendants(element)
-                .Single(e => (string)e.Attribute(element == "State" ? "id" : "Percent") == id);
+        // Info: CPU temperature (field 0x4001, ADC: fraction, then integer part) and LED errors
+        // (0x2020): 55 degrees; 75 degrees; 75 degrees and 3 LED errors; nothing.
+        private const string NODES = @"<Nodes>
+  <S3Node Type='S3-Node4' FirmwareVersion='4.0.100'>
+    <Port Number='0' Mode='DPB' StartUniverse='0' StartAddress='1'>
+      <DPBInfo DeviceCount='4' UniverseCount='1' ChannelCount='100' Speed='1 MBit'/>
+      <Device Product='LED Bar RGB 8' Info='01 40 04 00 00 37 00  20 20 02 00 00'/>
+      <Device Product='LED Bar RGB 8' Info='01 40 04 00 00 4B 00  20 20 02 00 00'/>
+      <Device Product='LED Bar RGB 8' Info='01 40 04 00 00 4B 00  20 20 02 03 00'/>
+      <Device Product='Spot W'/>
+    </Port>
+  </S3Node>
+</Nodes>";
+
+        private static Color FileColor(string element, string key, string id) {
+            XElement el = XDocument.Load(RULE_FILE).Descendants(element).Single(e => (string)e.Attribute(key) == id);
             return (Color)ColorConverter.ConvertFromString((string)el.Attribute("Color"));
         }
 
-        /// <summary>
-        /// A device's info blob: product string, CPU temperature (ADC: fraction, then integer
-        /// part) and, if given, the LED error count.
-        /// </summary>
-        private static S3DPBDevice Device(ushort temperature, ushort? ledErrors)
-        {
-            List<byte> info = new List<byte>();
-            byte[] product = Encoding.ASCII.GetBytes("LED Bar RGB 8");
-            info.AddRange(new byte[] { 0x00, 0x60, (byte)product.Length });
-            info.AddRange(product);
-            info.AddRange(new byte[] { 0x01, 0x40, 4, 0, 0, (byte)temperature, (byte)(temperature >> 8) });
-            if (ledErrors.HasValue)
-                info.AddRange(new byte[] { 0x20, 0x20, 2, (byte)ledErrors.Value, (byte)(ledErrors.Value >> 8) });
-            return S3DPBDevice.Create(info.ToArray());
-        }
-
         [Fact]
-        public void GeneralStateIsTheWorstStateOfTheDevicesProperties()
-        {
+        public void ShippedRulesRateDiscoveredDevices() {
+            SchnickSchnackNet.Port = 41401;
+            StandInNodes nodes = new StandInNodes(XElement.Parse(NODES), SchnickSchnackNet.Port);
+            S3DPBDevice[] devices;
+            try {
+                S3StatesDiscoverer discoverer = new S3StatesDiscoverer(IPAddress.Loopback);
+                discoverer.RunDiscovery();
+                devices = ((S3DPBPort)discoverer.Nodes.Values.Single().Ports.First.Value).Devices;
+            } finally {
+                nodes.Stop();
+            }
             StateAnalyzer analyzer = new StateAnalyzer(RULE_FILE);
 
-            DeviceState normal = analyzer.GetGeneralState(Device(40, 0));
+            DeviceState normal = analyzer.GetGeneralState(devices[0]);
             Assert.Equal("normal state", normal.Message);
             Assert.Equal(StateAnalyzer.DEFAULT_STATE.Color, normal.Color);
-
-            DeviceState hot = analyzer.GetGeneralState(Device(75, 0));
+            DeviceState hot = analyzer.GetGeneralState(devices[1]);
             Assert.Equal("warning due to: CPU Temperature", hot.Message);
-            Assert.Equal(FileColor("State", "warning"), hot.Color);
-
-            DeviceState broken = analyzer.GetGeneralState(Device(75, 3));
+            Assert.Equal(FileColor("State", "id", "warning"), hot.Color);
+            // The error outranks the warning the temperature gives.
+            DeviceState broken = analyzer.GetGeneralState(devices[2]);
             Assert.Equal("error due to: LED Errors", broken.Message);
-            Assert.Equal(FileColor("State", "error"), broken.Color);
-        }
-
-        [Fact]
-        public void ScalePropertyColoursByTheFilesScale()
-        {
-            StateAnalyzer analyzer = new StateAnalyzer(RULE_FILE);
-            Assert.Equal(new[] { "CPU Temperature" }, analyzer.DefinedScaleProperties);
+            Assert.Equal(FileColor("State", "id", "error"), broken.Color);
 
             // 55 lies halfway between the scale's bounds 20 and 90, on its 50 % stop.
-            DeviceState state = analyzer.GetPropertyState("CPU Temperature", Device(55, null));
-            Assert.Equal("CPU Temperature: 55.00", state.Message);
-            Assert.Equal(FileColor("ColorStop", "50"), state.Color);
-
-            DeviceState unrated = analyzer.GetPropertyState("LED Errors", Device(55, null));
+            Assert.Equal(new[] { "CPU Temperature" }, analyzer.DefinedScaleProperties);
+            DeviceState scaled = analyzer.GetPropertyState("CPU Temperature", devices[0]);
+            Assert.Equal("CPU Temperature: 55.00", scaled.Message);
+            Assert.Equal(FileColor("ColorStop", "Percent", "50"), scaled.Color);
+            DeviceState unrated = analyzer.GetPropertyState("CPU Temperature", devices[3]);
             Assert.Equal("", unrated.Message);
             Assert.Equal(Colors.Gray, unrated.Color);
         }
