@@ -735,8 +735,12 @@ namespace FennoVex
             }
         }
 
+        /// <summary>
+        /// Switches the drawing panel between the hand tool, which pans, and selecting.
+        /// </summary>
         private void ToggleMoveMode_Command(Object sender, ExecutedRoutedEventArgs e)
         {
+            pnlDrawingNG.Tool = pnlDrawingNG.Tool == DrawingTool.Hand ? DrawingTool.Select : DrawingTool.Hand;
         }
 
         internal void ShowElementLibrary(bool show)
