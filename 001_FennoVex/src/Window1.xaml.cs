@@ -636,9 +636,9 @@ namespace FennoVex
 
         private void CloseCmd_Executed(object sender, ExecutedRoutedEventArgs e)
         {
-            // Shutdown still raises the window's Closing event, so the save prompt runs before
-            // exit.
-            System.Windows.Application.Current.Shutdown();
+            // Closing the main window runs the save prompt, whose Cancel keeps the program open;
+            // Shutdown would close it whatever the answer.
+            Close();
         }
 
         #endregion Connection Menu
