@@ -87,11 +87,9 @@ namespace FennoVex
             _undo = new UndoManager(_model);
 
             // Layer visibility or lock changes do not pass through this controller, so the views
-            // are refreshed from this event instead.
-            _model.Layers.LayerStatusChanged += (c, e) =>
-            {
-                NotifyVisualUpdate();
-            };
+            // are refreshed from this event instead. Undo and redo replace the layer list, so
+            // they move this handler to the restored one.
+            _model.Layers.LayerStatusChanged += LayerStatusChangedHandler;
             // The drawing panel is only hooked up after the window has loaded, so view switches
             // that happen before that are not seen here.
             _wnd.Loaded += (c, e) =>
@@ -619,7 +617,9 @@ namespace FennoVex
         {
             // After undo or redo the summary is rebuilt and both notifications fire, since the
             // restored state may differ in addresses and in selection.
+            _model.Layers.LayerStatusChanged -= LayerStatusChangedHandler;
             _undo.Undo();
+            _model.Layers.LayerStatusChanged += LayerStatusChangedHandler;
             _model.UpdateDMXSummary();
             NotifyVisualUpdate();
             NotifySelectionChanged();
@@ -627,7 +627,9 @@ namespace FennoVex
 
         internal void Redo()
         {
+            _model.Layers.LayerStatusChanged -= LayerStatusChangedHandler;
             _undo.Redo();
+            _model.Layers.LayerStatusChanged += LayerStatusChangedHandler;
             _model.UpdateDMXSummary();
             NotifyVisualUpdate();
             NotifySelectionChanged();
@@ -660,6 +662,11 @@ namespace FennoVex
         }
 
         // Event handler ///////////////////////////////////////////////////////
+        private void LayerStatusChangedHandler(object sender, Layers.LayerStatusArgs eArgs)
+        {
+            NotifyVisualUpdate();
+        }
+
         private void DrawingViewChangedHandler(object sender,
             DrawingView oldview, DrawingView newView)
         {
