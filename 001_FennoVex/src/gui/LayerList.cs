@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -46,6 +47,9 @@ namespace FennoVex.gui
 					return;
 				}
 				model.Layers.Remove(selLayer);
+				// Removing the selected layer clears the model's selected layer through the list's
+				// selection; the first remaining layer takes its place, as DeleteSelectedLayer does.
+				model.SelectedLayer = model.Layers.FirstOrDefault();
 			}
 		}
 		private void RenameLayerCmd_Executed(object sender, ExecutedRoutedEventArgs e) {
