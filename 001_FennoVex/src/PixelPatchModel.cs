@@ -1871,8 +1871,11 @@ namespace FennoVex
             {
                 _srcResolutions.AddSourceResolution(src);
             }
-            this.SelectedLayer = copy._selectedLayer;
+            // The layer list is announced first: a list bound to the layers and to the selected
+            // layer drops its selection when its items are replaced, and would clear the layer
+            // selected here.
             NotifyPropertyChanged("Layers");
+            this.SelectedLayer = copy._selectedLayer;
             _srcResolutions.NotifyResolutionChanged();
         }
 
