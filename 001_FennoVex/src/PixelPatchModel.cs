@@ -380,8 +380,9 @@ namespace FennoVex
             _selectedComponents.Clear();
             foreach (ElementComponent ec in _components)
             {
-                // Select All skips components on hidden or locked layers.
-                if (ec.Layer.IsVisible && !ec.Layer.IsLocked)
+                // Select All skips components on hidden or locked layers; a group's Layer is null
+                // when its elements lie on several layers, so each element's layer is asked.
+                if (ec.Elements.All(el => el.Layer.IsVisible && !el.Layer.IsLocked))
                 {
                     _selectedComponents.Add(ec);
                 }
