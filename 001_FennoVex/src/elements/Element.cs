@@ -722,7 +722,8 @@ namespace FennoVex.elements
             e._addrMode = _addrMode;
             e._universe = _universe;
             e._startAddress = _startAddress;
-            e._fillColor = _fillColor;
+            // Through the setter, so the copy's fill brush shows the element's own colour.
+            if (_fillColor != null) e.FillColor = _fillColor.Value;
             e._outlineColor = _outlineColor;
             e._ledColor = _ledColor;
             e.UpdateOutline();
