@@ -707,6 +707,13 @@ namespace FennoVex.elements
         internal void UpdateElementDefinition(ElementDefinition edef)
         {
             _elementDefinition = edef;
+            // An element without its own fill colour takes the new definition's; the middle stop
+            // follows with the next address state.
+            if (_fillColor == null && !_statusActive)
+            {
+                GradientBrush grb = (GradientBrush)_brFill;
+                grb.GradientStops[0].Color = grb.GradientStops[2].Color = FillColor;
+            }
             UpdateOutline();
         }
 
