@@ -65,7 +65,7 @@ namespace PixelPatch.Tests {
             // 55 lies halfway between the scale's bounds 20 and 90, on its 50 % stop.
             Assert.Equal(new[] { "CPU Temperature" }, analyzer.DefinedScaleProperties);
             DeviceState scaled = analyzer.GetPropertyState("CPU Temperature", devices[0]);
-            Assert.Equal("CPU Temperature: 55.00", scaled.Message);
+            Assert.Equal("CPU Temperature: " + 55.0.ToString("F2"), scaled.Message);
             Assert.Equal(FileColor("ColorStop", "Percent", "50"), scaled.Color);
             DeviceState unrated = analyzer.GetPropertyState("CPU Temperature", devices[3]);
             Assert.Equal("", unrated.Message);
