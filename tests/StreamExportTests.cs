@@ -23,7 +23,7 @@ namespace PixelPatch.Tests {
         // universe spans up to the pixel's last channel, as PixelPatchModel.GetUniversePixelPatches
         // sets it.
         private static UniversePixelPatch Patch(string ledType) {
-            LEDType type = (LEDType)Enum.Parse(typeof(LEDType), ledType.ToUpper(), true);
+            LEDType type = (LEDType)Enum.Parse(typeof(LEDType), ledType, true);
             PatchedPixel pixel = new PatchedPixel(2, 1, 0, 10, type, 40);
             return new UniversePixelPatch(new LinkedList<PatchedPixel>(new[] { pixel }), pixel.LastChannel);
         }
