@@ -688,6 +688,10 @@ namespace FennoVex
                 foreach (Element el in comp.Elements)
                     names.Add(el.Name, el);
             _currentTable.lv.ItemsSource = names;
+            // The new rows drop the picked one: pick the selected element's row again.
+            Element sel = _controller.Model.SelectedElement;
+            if (sel != null)
+                _currentTable.lv.SelectedItem = new System.Collections.Generic.KeyValuePair<string, Element>(sel.Name, sel);
         }
 
         #endregion Table Menu

@@ -133,9 +133,24 @@ namespace FennoVex.gui
             lv.Items.SortDescriptions.Add(new SortDescription(sortBy, direction));
         }
 
+        /// <summary>
+        /// Selects the picked row's element in the drawing as a click on it does: the top-level
+        /// component that holds it, so an element of a group selects the group. A row that shows
+        /// the current selection, as one set through SelectedElement does, changes nothing.
+        /// </summary>
         private void ListSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-
+            Window1 wnd = Window.GetWindow(this) as Window1;
+            if (_model == null || wnd == null || !(lv.SelectedItem is KeyValuePair<string, Element>))
+                return;
+            object row = lv.SelectedItem;
+            Element el = ((KeyValuePair<string, Element>)row).Value;
+            ElementComponent comp = _model.Components.FirstOrDefault(c => c.Elements.Contains(el));
+            if (comp == null || comp == _model.SelectedComponent)
+                return;
+            wnd._controller.Select(comp);
+            // The rows are refilled on the redraw, which drops the picked one.
+            lv.SelectedItem = row;
         }
 
 
