@@ -220,6 +220,9 @@ namespace FennoVex
             el.StartAddress = startAddress;
 
             _model.UpdateDMXSummary();
+            // The property panel shows the new address; while it is typed there, the panel gets
+            // back the values it holds, and its boxes keep the text being typed.
+            NotifySelectionChanged();
             NotifyVisualUpdate();
         }
 
@@ -321,6 +324,7 @@ namespace FennoVex
             _model.SelectionOffsetAddress(deltaUniverse, deltaAddress);
 
             _model.UpdateDMXSummary();
+            NotifySelectionChanged();
             NotifyVisualUpdate();
         }
 
@@ -492,6 +496,7 @@ namespace FennoVex
             _model.ReplaceSelectedElements(edef);
 
             _model.UpdateDMXSummary();
+            NotifySelectionChanged();
             NotifyVisualUpdate();
         }
 
