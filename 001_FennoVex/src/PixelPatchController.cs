@@ -191,6 +191,8 @@ namespace FennoVex
         {
             _undo.CreateStep("Delete Layer");
             _model.DeleteSelectedLayer();
+            // The layer's elements now lie on the first layer.
+            NotifyVisualUpdate();
         }
 
         /// <summary>

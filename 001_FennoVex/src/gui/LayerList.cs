@@ -40,6 +40,11 @@ namespace FennoVex.gui
 			Layer selLayer = this.SelectedItem as Layer;
 			PixelPatchModel model = this.DataContext as PixelPatchModel;
 			if (selLayer != null && model != null) {
+				// At least one layer must remain, as the Layer menu's delete requires.
+				if (model.Layers.Count < 2) {
+					MessageBox.Show("You cannot delete all layers! There has to be at least one layer.", "Delete Layer", MessageBoxButton.OK, MessageBoxImage.Hand);
+					return;
+				}
 				// Only empty layers may be removed, so no element is left pointing at a layer that
 				// is gone.
 				if (!model.IsLayerEmpty(selLayer)) {
@@ -50,6 +55,16 @@ namespace FennoVex.gui
 				// Removing the selected layer clears the model's selected layer through the list's
 				// selection; the first remaining layer takes its place, as DeleteSelectedLayer does.
 				model.SelectedLayer = model.Layers.FirstOrDefault();
+			}
+		}
+		/// <summary>
+		/// A Ctrl+click deselects the selected row, and the binding writes null into the model's
+		/// selected layer; the row is picked again while its layer is still listed.
+		/// </summary>
+		protected override void OnSelectionChanged(SelectionChangedEventArgs e) {
+			base.OnSelectionChanged(e);
+			if (this.SelectedItem == null && e.RemovedItems.Count > 0 && this.Items.Contains(e.RemovedItems[0])) {
+				this.SelectedItem = e.RemovedItems[0];
 			}
 		}
 		private void RenameLayerCmd_Executed(object sender, ExecutedRoutedEventArgs e) {
