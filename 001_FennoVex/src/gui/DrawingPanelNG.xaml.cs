@@ -136,6 +136,8 @@ namespace FennoVex.gui
                 _links.PixelPatchController = value;
                 _selected.PixelPatchController = value;
                 _liveView.PixelPatchModel = _model;
+                // The mask's holes follow the elements' edits while the Live view is shown.
+                value.VisualsNeedUpdate += sender => { if (_liveView.IsVisible) _liveView._mask.UpdateMask(); };
             }
         }
 

@@ -217,6 +217,8 @@ namespace FennoVex.gui.drawingpanel {
 		private void ScreenPropertyChangedHandler(object sender, PropertyChangedEventArgs e) {
 			UpdateNonVideoBackground();
 			UpdateVideo();
+			// The mask's holes follow the resolution's scale and offset while it is shown.
+			if (IsVisible) _mask.UpdateMask();
 		}
 
 
