@@ -119,9 +119,30 @@ namespace FennoVex.gui
             }
         }
 
+        /// <summary>
+        /// Figures of the right-clicked resolution's patch, as View Patch gets it: the patched
+        /// pixels, the universes they use and the DMX channels they take in each.
+        /// </summary>
         private void StatisticsClickHandler(object sender, RoutedEventArgs e)
         {
-            TextBoxDialog statDialog = new TextBoxDialog("Statistics", "---")
+            List<ZensaTra.Patch.PatchedPixel> patches = _ppModel.GetPixelPatch(_ctxtClickedResolution);
+            SortedDictionary<int, HashSet<int>> channels = new SortedDictionary<int, HashSet<int>>();
+            foreach (ZensaTra.Patch.PatchedPixel pp in patches)
+            {
+                if (!channels.ContainsKey(pp.Universe))
+                    channels[pp.Universe] = new HashSet<int>();
+                for (int ch = pp.Channel; ch <= pp.LastChannel; ch++)
+                    channels[pp.Universe].Add(ch);
+            }
+            string text = _ctxtClickedResolution.Name + "\nPatched pixels: " + patches.Count + "\nUniverses: " + channels.Count;
+            int channelCount = 0;
+            foreach (KeyValuePair<int, HashSet<int>> universe in channels)
+            {
+                text += "\n    Universe " + universe.Key + ": " + universe.Value.Count + " channels";
+                channelCount += universe.Value.Count;
+            }
+            text += "\nDMX channels: " + channelCount;
+            TextBoxDialog statDialog = new TextBoxDialog("Statistics", text)
             {
                 Owner = Window.GetWindow(this)               
             };    
