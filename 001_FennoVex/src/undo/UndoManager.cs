@@ -102,7 +102,8 @@ namespace FennoVex.undo
             }
             else
             {
-                _redoSteps.Push(_currentStep);
+                // The current snapshot redoes the step just undone, so it carries that step's name.
+                _redoSteps.Push(new UndoSet(undoSet.Name, _currentStep.ModelCopy));
             }
 
             _currentStep = undoSet;
@@ -124,7 +125,8 @@ namespace FennoVex.undo
             }
             else
             {
-                _undoSteps.Push(_currentStep);
+                // The current snapshot undoes the step being redone, so it carries that step's name.
+                _undoSteps.Push(new UndoSet(undoSet.Name, _currentStep.ModelCopy));
                 _currentStep = undoSet;
             }
 
