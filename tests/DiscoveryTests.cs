@@ -1,5 +1,7 @@
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using System.Xml.Linq;
 using S3NodeStandIn;
 using Xunit;
@@ -50,6 +52,47 @@ namespace PixelPatch.Tests {
             } finally {
                 nodes.Stop();
             }
+        }
+
+        // Find #18: the node misses the 2 s timeout on port 0; its late reply for port 0 comes
+        // after the query for port 1 has started and before that query's acknowledgement.
+        [Fact]
+        public void LateReplyOfATimedOutQueryIsNotTakenForTheNextQuery() {
+            SchnickSchnackNet.Port = 41401;
+            S3Node node = S3Node.CreateFromXML(IPAddress.Parse("127.0.0.9"), @"<S3Node Type='S3-Node4' FirmwareVersion='4.0.100'>
+                <Port Number='0' Mode='DPB' StartUniverse='0' StartAddress='1'><DPBInfo DeviceCount='1' UniverseCount='1' ChannelCount='72' Speed='1 MBit'/></Port>
+                <Port Number='1' Mode='DPB' StartUniverse='1' StartAddress='1'><DPBInfo DeviceCount='1' UniverseCount='1' ChannelCount='72' Speed='1 MBit'/></Port></S3Node>");
+            using (UdpClient socket = new UdpClient(new IPEndPoint(node.IP, SchnickSchnackNet.Port))) {
+                S3DeviceStatesQuerier querier = new S3DeviceStatesQuerier(node, IPAddress.Loopback);
+                querier.Start();
+                int writes = 0;
+                while (!querier.HasFinished && socket.Client.Poll(10 * 1000 * 1000, SelectMode.SelectRead)) {
+                    IPEndPoint remote = null;
+                    S3NetS3DPBWritePacket write = (S3NetS3DPBWritePacket)S3NetPacket.FromBytes(socket.Receive(ref remote));
+                    if (writes++ == 0) {
+                        continue;
+                    }
+                    if (writes == 2) {
+                        Send(socket, remote, Reply("Late"));
+                    }
+                    Send(socket, remote, new S3NetS3DPBWriteReplyPacket(SchnickSchnackNet.ErrorCodes.None));
+                    Send(socket, remote, Reply(write.Port == 0 ? "Bar" : "Panel"));
+                    Thread.Sleep(200);
+                }
+                Assert.True(querier.HasFinished);
+                Assert.Equal("Bar", ((S3DPBPort)node.Ports.First.Value).Devices[0].Type);
+                Assert.Equal("Panel", ((S3DPBPort)node.Ports.Last.Value).Devices[0].Type);
+            }
+        }
+
+        private static S3NetS3DPBReadReplyPacket Reply(string product) {
+            byte[] blob = new byte[] { 0x00, 0x60, (byte)product.Length }.Concat(System.Text.Encoding.ASCII.GetBytes(product)).ToArray();
+            return new S3NetS3DPBReadReplyPacket(0, 0, 1, SchnickSchnackNet.ErrorCodes.ObjectListData, blob);
+        }
+
+        private static void Send(UdpClient socket, IPEndPoint remote, S3NetPacket packet) {
+            byte[] data = packet.ToBytes();
+            socket.Send(data, data.Length, remote);
         }
 
         // Slip #2: a reply whose middle fragment was lost must not complete.

@@ -309,7 +309,9 @@ namespace ZensaTra.StateDiscovery
                     Next();
                 }
             }
-            else if (packet is S3NetS3DPBReadReplyPacket)
+            // Read replies count only once the current query's write is acknowledged; earlier ones
+            // are late answers to a query that timed out and are dropped.
+            else if (packet is S3NetS3DPBReadReplyPacket && !_firstAnswer)
             {
                 S3NetS3DPBReadReplyPacket readReply = (S3NetS3DPBReadReplyPacket)packet;
                 LogLine("rcvd replypacket from device " + readReply.Device + " - fragment " + readReply.FragmentIndex + "/" + readReply.NumFragments);
