@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Timers;
 
@@ -65,6 +66,7 @@ namespace ZensaTra.StateDiscovery
 
         private StateQuery _currentQuery;
         private Timer _tTimeout;
+        private DateTime _timeoutStopped;
 
         //==========================
         //       PROPERTIES
@@ -118,8 +120,9 @@ namespace ZensaTra.StateDiscovery
             // forward every timeout.
             _tTimeout.AutoReset = true;
             // A timeout abandons the current query; any fragments received so far stay and are
-            // judged in the next cleanup.
-            _tTimeout.Elapsed += (sender, eArgs) => { LogLine("-- Timeout --"); Next(); };
+            // judged in the next cleanup. A timeout signalled before Next last stopped the timer
+            // belongs to a query that has already ended and is ignored.
+            _tTimeout.Elapsed += (sender, eArgs) => { lock (this) { if (eArgs.SignalTime > _timeoutStopped) { LogLine("-- Timeout --"); Next(); } } };
 
             MaximumPortRetries = DEFAULT_MAX_PORT_RETRIES;
             MaximumDeviceRetries = DEFAULT_MAX_DEVICE_RETRIES;
@@ -139,11 +142,13 @@ namespace ZensaTra.StateDiscovery
         /// <summary>
         /// Advances the state machine: takes the next queued query, or at the end of a round
         /// collects missing replies and queues the next round. Called from the timer and the
-        /// receive handler.
+        /// receive handler, one at a time.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void Next()
         {
             _tTimeout.Stop();
+            _timeoutStopped = DateTime.Now;
 
             //State - portbased query
             if (_state == QueryState.PortBased)
@@ -278,6 +283,7 @@ namespace ZensaTra.StateDiscovery
             _s3Conn.SendData(writePacket);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void PacketReceiverHandler(object sender, S3NetPacketReceivedEventArgs eArgs)
         {
             // Each received packet restarts the timeout window, so long fragmented replies are not
