@@ -20,8 +20,8 @@ namespace ZensaTra.StateDiscovery.propsources
 
         public double? GetValue(S3DPBDevice dev)
         {
-            double? dividend = _dividend.GetValue(dev);
-            double? divisor = _divisor.GetValue(dev);
+            double? dividend = _dividend != null ? _dividend.GetValue(dev) : null;
+            double? divisor = _divisor != null ? _divisor.GetValue(dev) : null;
 
             // Both operands are always evaluated first; the result is null if either is missing or
             // the divisor is exactly zero, so no infinity or NaN comes from this node.
@@ -53,13 +53,8 @@ namespace ZensaTra.StateDiscovery.propsources
                 pos++;
             }
 
-            // Only the first two child elements are used and any further ones are ignored; fewer
-            // than two makes the whole division null instead of throwing.
-            if (pos < 2)
-            {
-                return null;
-            }
-
+            // Only the first two child elements are used and any further ones are ignored; with
+            // fewer than two, a missing operand makes the division's value null instead of throwing.
             return division;
         }
 

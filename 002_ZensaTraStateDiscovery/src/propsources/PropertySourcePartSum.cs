@@ -54,8 +54,7 @@ namespace ZensaTra.StateDiscovery.propsources
             {
                 part = PropertySourcePart.CreateFromXML(childNode as XElement);
 
-                // Null parts from the factory are dropped, so an unparseable child silently leaves
-                // the sum out of that term.
+                // Null parts from the factory are dropped.
                 if(part != null)
                 {
                     sum._summands.Add(part);
