@@ -62,7 +62,7 @@ namespace ZensaTra.StateDiscovery.state {
             }
             XElement xmlColScale = xmlStateProp.Element("StateColorScale");
             if (xmlColScale != null) {
-                String scale = xmlColScale.Attribute("Scale").Value;
+                String scale = (String)xmlColScale.Attribute("Scale");
                 // An unknown scale name leaves the property with no scale instead of failing.
                 if (scale != null && dicScales.ContainsKey(scale)) {
                     sprop._colorScale = dicScales[scale];
