@@ -90,9 +90,11 @@ namespace ZensaTra.StateDiscovery {
                         if (_isLogging) {
                             S3DeviceStatesQuerier q = sender as S3DeviceStatesQuerier;
                             if (q != null) {
-                                this._log.AppendLine("-------------------------------------------");
-                                this._log.Append(q.Log);
-                                this._log.AppendLine("---------------------------------------");
+                                lock (this._log) {
+                                    this._log.AppendLine("-------------------------------------------");
+                                    this._log.Append(q.Log);
+                                    this._log.AppendLine("---------------------------------------");
+                                }
                             }
                         }
                         _evWaitFinished.Set();
