@@ -482,7 +482,7 @@ namespace FennoVex
             try
             {
                 Reset();
-                lastFName = fileName;
+                lastFName = null;
                 FileInfo fi = new FileInfo(fileName);
                 string path = fi.Directory.ToString();
                 reader = new XmlTextReader(fileName);
