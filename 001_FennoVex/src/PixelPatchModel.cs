@@ -1759,6 +1759,7 @@ namespace FennoVex
                             break;
                         case "Layer":
                             ((Element)newEc).Layer = (Layer)oldValue;
+                            references.Last.Value.layerID = ((Layer)oldValue).ID;
                             break;
                         case "Address":
                             ((Element)newEc).SetAddress((ElementAddress)oldValue);
