@@ -1263,7 +1263,7 @@ namespace FennoVex
             }
         }
 
-        public void ClipboardCopy()
+        public bool ClipboardCopy()
         {
             MemoryStream ms = new MemoryStream();
             // UTF-8 without a byte order mark, so the buffer starts directly with the XML
@@ -1288,23 +1288,24 @@ namespace FennoVex
             }
             catch(COMException)//happens from time to time, but works with a second try
             {
-                // The second attempt comes after a short pause. If that also fails, the copy is
-                // dropped without an error.
+                // The second attempt comes after a short pause. If that also fails, the copy
+                // reports false.
                 Thread.Sleep(5);
                 try
                 {
                     Clipboard.SetData("S3P Elements", buffer);
                 }
                 catch (COMException)
-                { }
+                { return false; }
             }
+            return true;
         }
         public void ClipboardCut()
         {
-            ClipboardCopy();
             // Cut is a copy followed by a delete of the same selection, so the selection has to
-            // stay unchanged between the two calls.
-            DeleteSelected();
+            // stay unchanged between the two calls. A failed copy deletes nothing.
+            if (ClipboardCopy())
+                DeleteSelected();
         }
         public void ClipboardPaste()
         {
