@@ -1499,11 +1499,11 @@ namespace FennoVex
             for (int i = thisUnivStart; i < thisUnivEnd; i++)
             {
                 // Every element adds one per slot, so a count above 1 marks a clash. The universe
-                // holding that slot (slot / 512) is then flagged, which lets the marking pass skip
-                // universes without any clash.
+                // holding that slot ((slot - 1) / 512, as channels run 1..512) is then flagged,
+                // which lets the marking pass skip universes without any clash.
                 if (++_dmxChannelsElementCount[i] > 1)
                 {
-                    _dmxUniversesMoreElements[i / 512] = true;
+                    _dmxUniversesMoreElements[(i - 1) / 512] = true;
                 }
             }
             if (el.DefaultUniverseOffset > 0)
