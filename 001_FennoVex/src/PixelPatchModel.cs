@@ -928,6 +928,10 @@ namespace FennoVex
                 bmp.Save(imgFileName);
             }
             catch { }
+            finally
+            {
+                bmp.Dispose();
+            }
         }
         #endregion
 
