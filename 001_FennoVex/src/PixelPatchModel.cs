@@ -927,7 +927,7 @@ namespace FennoVex
             {
                 bmp.Save(imgFileName);
             }
-            catch { }
+            catch (Exception e) { throw new IOException("Could not save the patch mask.", e); }
             finally
             {
                 bmp.Dispose();

@@ -95,7 +95,14 @@ namespace FennoVex.gui
                 // confirmed.
                 if (saveImageDialog.ShowDialog(Window.GetWindow(this)) == true)
                 {
-                    _ppModel.CreatePatchMask(saveImageDialog.FileName, selectedSR);
+                    try
+                    {
+                        _ppModel.CreatePatchMask(saveImageDialog.FileName, selectedSR);
+                    }
+                    catch (Exception exc)
+                    {
+                        MessageBox.Show(exc.Message + ((exc.InnerException != null) ? "\n" + exc.InnerException.Message : ""));
+                    }
                 }
             }
         }
