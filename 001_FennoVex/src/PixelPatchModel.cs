@@ -566,8 +566,9 @@ namespace FennoVex
                 {
                     pl.Element.Predecessor = dict[pl.PredecessorName];
                 }
-                // Handlers are attached again after a load, so each load adds one more
-                // subscription to the layer list.
+                // Handlers are attached again after a load, once: the old subscription to the
+                // layer list is removed first.
+                _layers.LayerStatusChanged -= LayerStatusChanged;
                 _layers.LayerStatusChanged += LayerStatusChanged;
                 NotifyPropertyChanged("Layers");
                 this.SelectedLayer = _layers.First();
