@@ -233,9 +233,7 @@ namespace FennoVex
         /// </summary>
         internal void SetFixedAddress()
         {
-            // This step is created even when nothing is selected, and the overload called below
-            // opens a second one, so one user action can leave two steps.
-            _undo.CreateStep("changed address");
+            // The overload called below opens the undo step, so nothing selected leaves no step.
             Element el = _model.SelectedElement;
             if (el != null)
             {
