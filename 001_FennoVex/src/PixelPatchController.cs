@@ -249,8 +249,7 @@ namespace FennoVex
         /// <param name="channel">the new start address</param>
         internal void SetFixedAddress(int universe, int channel)
         {
-            // As above, the overload called below opens another undo step of its own.
-            _undo.CreateStep("change address");
+            // As above, the overload called below opens the undo step.
             Element el = _model.SelectedElement;
             if (el != null)
             {
