@@ -505,9 +505,9 @@ namespace FennoVex
         /// <param name="col">the new fill color</param>
         internal void SetFillColor(Color col)
         {
-            // No undo step and no visual notification are raised here, so this color change cannot
-            // be undone and needs a later redraw to show.
+            _undo.CreateStep("Fill Color");
             _model.SetFillColor(col);
+            NotifyVisualUpdate();
         }
 
         /// <summary>
