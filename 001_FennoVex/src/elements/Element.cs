@@ -208,6 +208,8 @@ namespace FennoVex.elements
                         _startAddress = c;
                     }
                     _predecessor = value;
+                    // The cached start address came from the old predecessor.
+                    _addressInvalidated = true;
                 }
             }
         }
