@@ -825,6 +825,14 @@ namespace FennoVex.elements
         public void ChangeElementType(ElementDefinition def)
         {
             _elementDefinition = def;
+            // An element without its own fill colour takes the new type's.
+            if (_fillColor == null && !_statusActive)
+            {
+                GradientBrush grb = (GradientBrush)_brFill;
+                grb.GradientStops[0].Color = grb.GradientStops[2].Color = FillColor;
+                if (_addressState == AddressStates.Valid)
+                    grb.GradientStops[1].Color = FillColor;
+            }
             UpdateOutline();
         }
 
