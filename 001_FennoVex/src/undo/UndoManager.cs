@@ -81,10 +81,10 @@ namespace FennoVex.undo
             _currentStep = null;
             _redoSteps.Clear();
             _undoSteps.Push(undoSet);
-            // Only the name properties are raised; bindings to IsUndoAvailable or IsRedoAvailable
-            // receive no change notification.
             NotifyPropertyChanged("UndoStepName");
             NotifyPropertyChanged("RedoStepName");
+            NotifyPropertyChanged("IsUndoAvailable");
+            NotifyPropertyChanged("IsRedoAvailable");
         }
 
 
@@ -111,6 +111,8 @@ namespace FennoVex.undo
 
             NotifyPropertyChanged("UndoStepName");
             NotifyPropertyChanged("RedoStepName");
+            NotifyPropertyChanged("IsUndoAvailable");
+            NotifyPropertyChanged("IsRedoAvailable");
         }
 
         public void Redo()
@@ -134,6 +136,8 @@ namespace FennoVex.undo
 
             NotifyPropertyChanged("UndoStepName");
             NotifyPropertyChanged("RedoStepName");
+            NotifyPropertyChanged("IsUndoAvailable");
+            NotifyPropertyChanged("IsRedoAvailable");
         }
 
         public void Clear()
@@ -144,6 +148,8 @@ namespace FennoVex.undo
 
             NotifyPropertyChanged("UndoStepName");
             NotifyPropertyChanged("RedoStepName");
+            NotifyPropertyChanged("IsUndoAvailable");
+            NotifyPropertyChanged("IsRedoAvailable");
         }
 
         #region INotifyPropertyChanged Members
