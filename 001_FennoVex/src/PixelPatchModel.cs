@@ -602,6 +602,7 @@ namespace FennoVex
             string predecessor = "";
             Media.Color? fCol = null;
             Media.Color? oCol = null;
+            Media.Color? lCol = null;
             // The loop reads the children of one Element. It stops at the matching end tag and
             // leaves the reader there for the outer loop.
             while (reader.ReadState == ReadState.Initial || reader.ReadState == ReadState.Interactive)
@@ -657,6 +658,9 @@ namespace FennoVex
                         case "OutlineColor":
                             oCol = (Media.Color)Media.ColorConverter.ConvertFromString(reader.ReadElementContentAsString());
                             break;
+                        case "LEDColor":
+                            lCol = (Media.Color)Media.ColorConverter.ConvertFromString(reader.ReadElementContentAsString());
+                            break;
                         default:
                             reader.Read();
                             break;
@@ -690,6 +694,7 @@ namespace FennoVex
             result.Layer = _layers.FirstOrDefault(ly => ly.ID == layerID) ?? _selectedLayer;
             if (fCol != null) result.FillColor = (Media.Color)fCol;
             if (oCol != null) result.OutlineColor = (Media.Color)oCol;
+            if (lCol != null) result.LEDColor = (Media.Color)lCol;
             // Only Relative elements that name a predecessor keep a link request. The link is
             // resolved after reading, once every name is known.
             if (predecessor != "" && addr == AddressingModes.Relative)

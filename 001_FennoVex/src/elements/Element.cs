@@ -702,6 +702,8 @@ namespace FennoVex.elements
                 writer.WriteElementString("FillColor", _fillColor.Value.ToString());
             if (_outlineColor != null)
                 writer.WriteElementString("OutlineColor", _outlineColor.Value.ToString());
+            if (_ledColor != null)
+                writer.WriteElementString("LEDColor", _ledColor.Value.ToString());
 
             writer.WriteEndElement();
         }
