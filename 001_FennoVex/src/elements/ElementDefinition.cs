@@ -246,8 +246,10 @@ namespace FennoVex.elements
 				return true;
 			if(this._ledType != edef._ledType)
 				return true;
-			// Only the number of LEDs is compared here, not their positions or addresses.
+			// The LEDs are compared by number, then pairwise by position and address.
 			if(this._grabbingLEDs.Count() != edef._grabbingLEDs.Count() )
+				return true;
+			if(this._grabbingLEDs.Zip(edef._grabbingLEDs, (a, b) => a.Position != b.Position || a.Universe != b.Universe || a.Channel != b.Channel).Any(d => d))
 				return true;
 			
 			return false;
