@@ -20,10 +20,15 @@ namespace FennoVex.resolutions
             set { 
                 if (value != null) {
                 }
-                // Unlike the scale factor setters, this raises no change or undo notification, so
-                // bindings to ScaleX, ScaleY and the offsets are not refreshed when the parent is
-                // replaced.
+                // As the scale factor setters do, this raises the undo and change notifications,
+                // and tells listeners on ScaleX, ScaleY and the offsets, which follow the parent.
+                NotifyUndoablePropertyChanged("ParentDisplay", _parent, value);
                 _parent = value;
+                NotifyPropertyChanged("ParentDisplay");
+                NotifyPropertyChanged("ScaleX");
+                NotifyPropertyChanged("ScaleY");
+                NotifyPropertyChanged("TotalOffsetX");
+                NotifyPropertyChanged("TotalOffsetY");
             }
         }
 
