@@ -228,10 +228,11 @@ namespace FennoVex
                 catch (Exception e)
                 {
                     System.Windows.MessageBox.Show("Could not save file.\n" + e.Message);
+                    return false;
                 }
 
-                // This returns true whenever the user confirmed the dialog. Callers such as New
-                // and Closing treat false as a cancel.
+                // This returns true only when the file was saved. Callers such as New and Closing
+                // treat false, a cancelled dialog or a failed save, as a cancel.
                 return true;
             }
             else
