@@ -279,7 +279,16 @@ namespace FennoVex
             // length 1 => no param; length 2: app name + param
             if (args.Length > 1 && System.IO.File.Exists(args[1]))
             {
-                _controller.Load(args[1]);
+                // A failed load is reported and leaves a new show, as with the Open command.
+                try
+                {
+                    _controller.Load(args[1]);
+                }
+                catch (Exception exc)
+                {
+                    System.Windows.MessageBox.Show("Sorry, loading of PixelPatch failed.\n" + exc.Message + ((exc.InnerException != null) ? "\n" + exc.InnerException.Message : ""));
+                    _controller.New();
+                }
             }
         }
 
