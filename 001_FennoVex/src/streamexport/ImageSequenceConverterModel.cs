@@ -154,11 +154,23 @@ namespace FennoVex.streamexport
 
             int cnt = _imageStart;
 
-            // The first image is opened outside the try block, so a missing or unreadable first
-            // file throws instead of setting ErrorMessage.
-            FileStream fs  = new FileStream(GetPathForIndex(cnt), FileMode.Open, FileAccess.Read);
-            BitmapDecoder bd = BitmapDecoder.Create(fs, BitmapCreateOptions.PreservePixelFormat | BitmapCreateOptions.IgnoreColorProfile, BitmapCacheOption.Default);
-            BitmapFrame frame = bd.Frames[0];
+            // A missing or unreadable first image ends the run with ErrorMessage set.
+            FileStream fs  = null;
+            BitmapDecoder bd;
+            BitmapFrame frame;
+            try
+            {
+                fs = new FileStream(GetPathForIndex(cnt), FileMode.Open, FileAccess.Read);
+                bd = BitmapDecoder.Create(fs, BitmapCreateOptions.PreservePixelFormat | BitmapCreateOptions.IgnoreColorProfile, BitmapCacheOption.Default);
+                frame = bd.Frames[0];
+            }
+            catch (Exception e)
+            {
+                if (fs != null) fs.Close();
+                IsWorking = false;
+                ErrorMessage = "Error while working on frame " + cnt + ":" + e.Message;
+                return;
+            }
 
             // The first image's pixel size selects the source resolution; later images are assumed
             // to have the same size and are not checked.
