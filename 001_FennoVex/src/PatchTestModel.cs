@@ -276,6 +276,10 @@ namespace FennoVex
       _thSender = thr;
       // Running is set before Start so the loop condition holds on its first check.
       Running = true;
+      // The buffers are first built here, on the thread whose handlers rebuild them later, so the
+      // sender thread only reads them.
+      UpdateStaticBarData();
+      UpdateSelectionData();
       thr.Start();
 
       return true;
@@ -309,9 +313,6 @@ namespace FennoVex
 
     void SenderLoop()
     {
-      UpdateStaticBarData();
-      UpdateSelectionData();
-
       // One cycle every 40 ms gives about 25 frames per second, not counting send time.
       while (_running && _anet != null)
       {
