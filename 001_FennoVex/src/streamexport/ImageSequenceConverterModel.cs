@@ -233,6 +233,8 @@ namespace FennoVex.streamexport
             }
             while (frame != null);
 
+            // Closes the last image opened too when it had no frame or failed to decode.
+            fs.Close();
             writer.Close();
             Progress = 100;
             IsWorking = false;
