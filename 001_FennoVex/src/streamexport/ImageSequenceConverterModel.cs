@@ -180,6 +180,7 @@ namespace FennoVex.streamexport
             // With no matching resolution the run stops before a stream file is created.
             if (res == null)
             {
+                fs.Close();
                 IsWorking = false;
                 ErrorMessage = "no matching source resolution found. Image size = (" + frame.PixelWidth + "," + frame.PixelHeight + ")";
                 return;
