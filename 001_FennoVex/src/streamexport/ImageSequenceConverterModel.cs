@@ -144,7 +144,7 @@ namespace FennoVex.streamexport
 
         /// <summary>
         /// Writes one stream frame per image, starting at the first index and stopping at the first
-        /// image that is missing, fails to open or has no frame.
+        /// image that is missing, fails to open, has no frame or cannot be written.
         /// </summary>
         internal void Convert()
         {
@@ -198,7 +198,16 @@ namespace FennoVex.streamexport
             double dT = 0;
             do
             {
-                WriteFrame(frame, dT, writer, patches);
+                // A frame that cannot be written ends the run, and the writer is still closed below.
+                try
+                {
+                    WriteFrame(frame, dT, writer, patches);
+                }
+                catch (Exception e)
+                {
+                    ErrorMessage = "Error while working on frame " + cnt + ":" + e.Message;
+                    break;
+                }
                 // Frame times advance by 1000 / FPS milliseconds, e.g. 40 ms per image at 25 fps;
                 // the sum is rounded only when written.
                 dT += 1000 / FPS;
@@ -234,7 +243,8 @@ namespace FennoVex.streamexport
             }
             while (frame != null);
 
-            // Closes the last image opened too when it had no frame or failed to decode.
+            // Closes the last image opened too when it had no frame, failed to decode or could not
+            // be written.
             fs.Close();
             writer.Close();
             Progress = 100;
