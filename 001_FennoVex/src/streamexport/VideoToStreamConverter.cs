@@ -102,10 +102,12 @@ namespace FennoVex.streamexport {
 
                 // find the video pin
                 int pinNo = 0;
-                IPin pin;
+                IPin pin = null;
                 // Output pins are tried in order until one reports video or stream. DsFindPin
-                // returns null past the last pin, which ends the loop.
+                // returns null past the last pin, which ends the loop. Each pin passed over is
+                // released.
                 do {
+                    if (pin != null && Marshal.IsComObject(pin)) Marshal.ReleaseComObject(pin);
                     pin = DsFindPin.ByDirection(sourceFilter, PinDirection.Output, pinNo++);
                 } while (pin != null && !IsVideo(pin));
                 if (pin == null) {
@@ -113,6 +115,8 @@ namespace FennoVex.streamexport {
                 }
                 IPin sampleIn = DsFindPin.ByDirection(sampleGrabberFilter, PinDirection.Input, 0);
                 hr = _filterGraph.Connect(pin, sampleIn);
+                if (Marshal.IsComObject(pin)) Marshal.ReleaseComObject(pin);
+                if (Marshal.IsComObject(sampleIn)) Marshal.ReleaseComObject(sampleIn);
                 DsError.ThrowExceptionForHR(hr);
 
                 // apply the null renderer to prevent freezing. something in the graph holds the stream.
@@ -122,6 +126,8 @@ namespace FennoVex.streamexport {
                 pin = DsFindPin.ByDirection(sampleGrabberFilter, PinDirection.Output, 0);
                 IPin sampleOut = DsFindPin.ByDirection(nullRenderer, PinDirection.Input, 0);
                 hr = _filterGraph.Connect(pin, sampleOut);
+                if (Marshal.IsComObject(pin)) Marshal.ReleaseComObject(pin);
+                if (Marshal.IsComObject(sampleOut)) Marshal.ReleaseComObject(sampleOut);
                 DsError.ThrowExceptionForHR(hr);
 
                 // synchronization has to be removed to process graph with maximum speed
