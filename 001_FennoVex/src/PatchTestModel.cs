@@ -193,8 +193,10 @@ namespace FennoVex
         if (value && _model.SelectedNetworkInterface != null)
         {
           _selectedNIF = _model.SelectedNetworkInterface;
-          // StartTesting reads _selectedNIF to open the ArtNet connection, so the field is set
-          // first.
+          // A test already running is stopped first, so its connection, thread and handlers do
+          // not stay behind. StartTesting reads _selectedNIF to open the ArtNet connection, so
+          // the field is set first.
+          if (_active) StopTesting();
           StartTesting();
           _active = true;
         }
