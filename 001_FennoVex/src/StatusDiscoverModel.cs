@@ -201,8 +201,9 @@ namespace FennoVex
                         bool finishedPort = false;
 
                         // Stops at the first universe in the port's range that has no planned
-                        // elements, even if later universes do have some.
-                        for (int u = port.StartUniverse; u < port.StartUniverse + port.UniverseCount && !finishedPort && universeToElement[u] != null; u++)
+                        // elements, even if later universes do have some, and after MAX_UNIVERSE,
+                        // where no element can be patched.
+                        for (int u = port.StartUniverse; u < port.StartUniverse + port.UniverseCount && u < universeToElement.Length && !finishedPort && universeToElement[u] != null; u++)
                         {
                             Log.WriteLine("  + mapping universe " + u);
 
