@@ -217,16 +217,17 @@ namespace FennoVex
                                 {
                                     Log.WriteLine("    ERROR: device with deviceNr > DeviceCount encountered");
                                     Log.WriteLine("    aborting this port");
-                                    // Setting finishedPort does not break out of the foreach.
-                                    // Later elements in this universe hit the same check again and
-                                    // log again until the list runs out.
+                                    // The break leaves this universe's elements, and finishedPort
+                                    // ends the loop over the port's universes.
                                     finishedPort = true;
+                                    break;
                                 }
                                 else if (port.Devices[deviceNr] == null)
                                 {
                                     Log.WriteLine("    ERROR: no Entry for device " + deviceNr);
                                     Log.WriteLine("    aborting this port");
                                     finishedPort = true;
+                                    break;
                                 }
                                 else if (e.MatchesDevice(port.Devices[deviceNr].Type) && e.StartAddress == startAddress)
                                 {
@@ -241,6 +242,7 @@ namespace FennoVex
                                 {
                                     Log.WriteLine("  + finished port");
                                     finishedPort = true;
+                                    break;
                                 }
                             }
                             // Later universes of the same port always start at address 1, whatever
