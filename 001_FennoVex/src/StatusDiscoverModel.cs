@@ -273,6 +273,9 @@ namespace FennoVex
             }
             finally
             {
+                // The run's wait handle is released before Finished lets the next run start.
+                _evWaitFinished.Close();
+
                 // Finished fires before Progress and Message go back to 0 and empty, so handlers
                 // still see the final values.
                 NotifyFinished();
