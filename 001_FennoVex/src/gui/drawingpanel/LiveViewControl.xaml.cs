@@ -313,7 +313,7 @@ namespace FennoVex.gui.drawingpanel {
 		}
 
 		private void MediaEndedHandler(object sender, RoutedEventArgs e) {
-			_video.Position = TimeSpan.MinValue;
+			_video.Position = TimeSpan.Zero;
 		}
 
 		private void VisibilityChangedHandler(object sender, DependencyPropertyChangedEventArgs e) {
