@@ -212,20 +212,25 @@ namespace FennoVex.helper
         {
           
             // inverse update of dimensions
-            switch (_dimConstr)
+            // With no image loaded there is no pixel size to derive from, so only the value
+            // just set is kept until FilePath loads one and calls this again.
+            if (_bmpImage != null)
             {
-                case DimensionConstraint.Scale:
-                    _width = _bmpImage.PixelWidth * _scale / 1000.0;
-                    _height = _bmpImage.PixelHeight * _scale / 1000.0;
-                    break;
-                case DimensionConstraint.Width:
-                    _scale = _width * 1000.0 / _bmpImage.PixelWidth;
-                    _height = _bmpImage.PixelHeight * _width / _bmpImage.PixelWidth;
-                    break;
-                case DimensionConstraint.Height:
-                    _scale = _height * 1000.0 / _bmpImage.PixelHeight;
-                    _width = _bmpImage.PixelWidth * _height / _bmpImage.PixelHeight;
-                    break;
+                switch (_dimConstr)
+                {
+                    case DimensionConstraint.Scale:
+                        _width = _bmpImage.PixelWidth * _scale / 1000.0;
+                        _height = _bmpImage.PixelHeight * _scale / 1000.0;
+                        break;
+                    case DimensionConstraint.Width:
+                        _scale = _width * 1000.0 / _bmpImage.PixelWidth;
+                        _height = _bmpImage.PixelHeight * _width / _bmpImage.PixelWidth;
+                        break;
+                    case DimensionConstraint.Height:
+                        _scale = _height * 1000.0 / _bmpImage.PixelHeight;
+                        _width = _bmpImage.PixelWidth * _height / _bmpImage.PixelHeight;
+                        break;
+                }
             }
 
 
