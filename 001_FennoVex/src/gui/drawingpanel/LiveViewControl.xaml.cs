@@ -268,7 +268,7 @@ namespace FennoVex.gui.drawingpanel {
 					}
 				}
 				else {
-					if (aa._video.Source != null && (aa._video.NaturalVideoWidth != aa.SelectedResolution.Resolution.Width || aa._video.NaturalVideoHeight != aa.SelectedResolution.Resolution.Height)) {
+					if (aa._video.Source != null && aa.SelectedResolution != null && (aa._video.NaturalVideoWidth != aa.SelectedResolution.Resolution.Width || aa._video.NaturalVideoHeight != aa.SelectedResolution.Resolution.Height)) {
 						aa._video.Stop();
 						aa._positionUpdateTimer.IsEnabled = false;
 						aa._video.Visibility = Visibility.Hidden;
