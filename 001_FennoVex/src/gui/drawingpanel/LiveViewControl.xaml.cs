@@ -66,7 +66,7 @@ namespace FennoVex.gui.drawingpanel {
 
 		/// <summary>
 		/// Playback position as a fraction from 0 to 1. For example, 30 s into a 120 s clip gives
-		/// 0.25. It reads 0 until the duration is known.
+		/// 0.25. It reads 0 until the duration is known, and setting it before then does nothing.
 		/// </summary>
 		public double VideoPosition {
 			get {
@@ -74,7 +74,7 @@ namespace FennoVex.gui.drawingpanel {
 				else return _video.Position.TotalMilliseconds / _video.NaturalDuration.TimeSpan.TotalMilliseconds;
 			}
 			set {
-				if (_video.Source != null) {
+				if (_video.Source != null && _video.NaturalDuration.HasTimeSpan) {
 					// For example, 0.5 of a 120 s clip seeks to 60 s.
 					var newTime = TimeSpan.FromMilliseconds(_video.NaturalDuration.TimeSpan.TotalMilliseconds * value);
 					_video.Position = newTime;
