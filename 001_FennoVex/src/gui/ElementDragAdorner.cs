@@ -47,7 +47,10 @@ namespace FennoVex.gui
 
 		public ElementDragAdorner(UIElement owner)
 			: base(owner)
-		{ }
+		{
+			// With no definition there is no outline to show; an empty one is the single child.
+			mChild = new Polygon();
+		}
 
 		public ElementDragAdorner(UIElement owner, ElementDefinition edef)
 			: base(owner)
