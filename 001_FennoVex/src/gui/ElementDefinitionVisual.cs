@@ -38,7 +38,7 @@ namespace FennoVex.gui
 		/// Always asks for 100 by 100, whatever space is offered.
 		/// </summary>
 		protected override Size MeasureOverride(Size availableSize) {
-			return base.MeasureOverride(new Size(100,100));
+			return new Size(100,100);
 		}
 
 		/// <summary>
