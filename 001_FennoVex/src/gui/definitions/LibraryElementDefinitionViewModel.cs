@@ -102,9 +102,9 @@ namespace FennoVex.gui.definitions
 			} else if (dY > 1000.0) {
 				scale = 100.0/dY;
 			} else {
-				// Smaller ones grow slowly with size, e.g. 200 mm wide gives 60 pixels.
-				double sizePx = dX/20.0+50.0;
-				scale = sizePx/dX;
+				// Smaller ones grow slowly with the larger side, e.g. 200 mm gives 60 pixels.
+				double sizePx = Math.Max(dX, dY)/20.0+50.0;
+				scale = sizePx/Math.Max(dX, dY);
 			}
 			foreach (Point p in _definition.OutlinePoints) {
 				_outline.Add(new Point((p.X-minX)*scale, (p.Y-minY)*scale));
