@@ -95,9 +95,8 @@ namespace FennoVex.gui.definitions
 			double dY = maxY - minY;
 			_sHeight = dY.ToString("# mm");
 			double scale = 1.0;
-			// Very large elements are fitted to 100 pixels on their larger side; width is checked
-			// first.
-			if (dX > 1000.0) {
+			// Very large elements are fitted to 100 pixels on their larger side.
+			if (dX > 1000.0 && dX >= dY) {
 				scale = 100.0/dX;
 			} else if (dY > 1000.0) {
 				scale = 100.0/dY;
