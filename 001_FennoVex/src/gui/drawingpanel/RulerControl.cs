@@ -53,6 +53,10 @@ namespace FennoVex.gui.drawingpanel
             set
             {
                 _horizontal = (value == Orientation.Horizontal);
+                // The markers follow the other Origin coordinate, and the measured size changes too.
+                UpdateDrawingFields();
+                InvalidateMeasure();
+                InvalidateVisual();
             }
         }
         #endregion
