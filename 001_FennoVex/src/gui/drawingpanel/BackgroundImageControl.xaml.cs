@@ -88,6 +88,12 @@ namespace FennoVex.gui.drawingpanel
                             bgImageControl.BGImagePropertyChanged(backgroundImage, new PropertyChangedEventArgs("BitmapImage"));
                             bgImageControl.BGImagePropertyChanged(backgroundImage, new PropertyChangedEventArgs("All"));
                         }
+                        else
+                        {
+                            // With no background image, the one shown before is removed.
+                            bgImageControl._image.Source = null;
+                            bgImageControl._image.Visibility = Visibility.Collapsed;
+                        }
 
                     }
                 }
