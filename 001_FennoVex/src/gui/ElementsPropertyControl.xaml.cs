@@ -98,7 +98,8 @@ namespace FennoVex.gui {
 
         /// <summary>
         /// Runs only on user changes, because Update detaches it. When switching to Fixed, the
-        /// value handler is attached, so refilling the boxes also calls AddressValueChanged.
+        /// controller's selection change has Update fill the boxes first, so refilling them with
+        /// the same values calls no AddressValueChanged.
         /// </summary>
         private void ModeSelectionChanged(object sender, SelectionChangedEventArgs e) {
             PixelPatchController controller = DataContext as PixelPatchController;
