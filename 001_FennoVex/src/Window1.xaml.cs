@@ -136,9 +136,20 @@ namespace FennoVex
             if (ceResult == System.Windows.MessageBoxResult.Yes)
             {
                 // A show that already has a file name is saved in place. Otherwise Save As is
-                // offered, and cancelling it aborts the New, so the current show is kept.
+                // offered, and cancelling it aborts the New, so the current show is kept; so does
+                // a save that fails.
                 if (_controller.Model.LastFileName != null)
-                    _controller.Save();
+                {
+                    try
+                    {
+                        _controller.Save();
+                    }
+                    catch (Exception exc)
+                    {
+                        System.Windows.MessageBox.Show("Could not save file.\n" + exc.Message);
+                        return;
+                    }
+                }
                 else if (!SaveAs())
                     return;
             }
@@ -343,7 +354,16 @@ namespace FennoVex
                 {
                     if (_controller.Model.LastFileName != null)
                     {
-                        _controller.Save();
+                        // A save that fails keeps the window open, as a cancelled Save As does.
+                        try
+                        {
+                            _controller.Save();
+                        }
+                        catch (Exception exc)
+                        {
+                            MessageBox.Show(this, "Could not save file.\n" + exc.Message);
+                            e.Cancel = true;
+                        }
                     }
                     else
                     {
