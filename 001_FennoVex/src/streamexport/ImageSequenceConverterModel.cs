@@ -192,8 +192,20 @@ namespace FennoVex.streamexport
             meta.GeneratorName    = "PixelPatch";
             meta.GeneratorVersion = Constants.AppVersion.Major;
             // The writer is created only after the resolution check, so a failed check leaves no
-            // output file.
-            StreamingFileWriter writer = new StreamingFileWriter(this.StreamingFile, meta);
+            // output file. A stream file that is not chosen or cannot be created ends the run with
+            // ErrorMessage set.
+            StreamingFileWriter writer;
+            try
+            {
+                writer = new StreamingFileWriter(this.StreamingFile, meta);
+            }
+            catch (Exception e)
+            {
+                fs.Close();
+                IsWorking = false;
+                ErrorMessage = "Could not create the stream file: " + e.Message;
+                return;
+            }
 
             double dT = 0;
             do
