@@ -826,16 +826,11 @@ namespace FennoVex.elements
 
         public void ChangeElementType(ElementDefinition def)
         {
-            _elementDefinition = def;
-            // An element without its own fill colour takes the new type's.
-            if (_fillColor == null && !_statusActive)
-            {
-                GradientBrush grb = (GradientBrush)_brFill;
-                grb.GradientStops[0].Color = grb.GradientStops[2].Color = FillColor;
-                if (_addressState == AddressStates.Valid)
-                    grb.GradientStops[1].Color = FillColor;
-            }
-            UpdateOutline();
+            UpdateElementDefinition(def);
+            // No address check follows here, so a valid element's middle stop takes the new
+            // type's colour at once.
+            if (_fillColor == null && !_statusActive && _addressState == AddressStates.Valid)
+                ((GradientBrush)_brFill).GradientStops[1].Color = FillColor;
         }
 
         public bool MatchesDevice(string dev)
