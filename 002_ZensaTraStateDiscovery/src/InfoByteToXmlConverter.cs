@@ -32,10 +32,10 @@ namespace ZensaTra.StateDiscovery
                     int typeLength = InfoBytes.GetDataTypeLength(fieldID);
                     // A field longer than one value holds repeats; e.g. 8 bytes of Uint16 gives
                     // four attributes named LEDError0..LEDError3.
-                    int repeat = typeLength == 0 ? 1 : fieldLength / typeLength;
-                    if (repeat > 1)
-                        for (int repeats = 0; repeats < repeat; repeats++)
-                            el.Add(new XAttribute(fieldName + repeats.ToString(), GetFieldValue(fieldID, info, pos + 3 + typeLength * repeats, fieldLength)));
+                    int repeats = typeLength == 0 ? 1 : fieldLength / typeLength;
+                    if (repeats > 1)
+                        for (int rep = 0; rep < repeats; rep++)
+                            el.Add(new XAttribute(fieldName + rep.ToString(), GetFieldValue(fieldID, info, pos + 3 + typeLength * rep, fieldLength)));
                     else
                         el.Add(new XAttribute(fieldName, GetFieldValue(fieldID, info, pos + 3, fieldLength)));
                 }

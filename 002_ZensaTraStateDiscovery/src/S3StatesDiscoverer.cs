@@ -79,12 +79,12 @@ namespace ZensaTra.StateDiscovery {
             }
             discoverNodes = _dicNodes.Values.ToArray();
          
-            int ndid = 0;
+            int nodeIndex = 0;
             // Each pass either starts one more querier, while fewer than twenty run and nodes
             // remain, or waits and clears out the finished ones.
             do {
-                if (_lQueriers.Count < NUMBER_OF_CONCURRENT_THREADS && ndid < discoverNodes.Length) {
-                    S3DeviceStatesQuerier querier = new S3DeviceStatesQuerier(discoverNodes[ndid++], this._localIP);
+                if (_lQueriers.Count < NUMBER_OF_CONCURRENT_THREADS && nodeIndex < discoverNodes.Length) {
+                    S3DeviceStatesQuerier querier = new S3DeviceStatesQuerier(discoverNodes[nodeIndex++], this._localIP);
                     querier.IsLogging = _isLogging;
                     querier.Finished += (sender, eArgs) => {
                         if (_isLogging) {
@@ -109,10 +109,10 @@ namespace ZensaTra.StateDiscovery {
                     }
                     // With zero nodes this loop is never reached, since the loop ends after its
                     // first pass, so the division by the node count does not run.
-                    NotifyProgress(100.0 * ndid / discoverNodes.Length, "queried nodes " + ndid + "/" + discoverNodes.Length);
+                    NotifyProgress(100.0 * nodeIndex / discoverNodes.Length, "queried nodes " + nodeIndex + "/" + discoverNodes.Length);
                     _lQueriers.RemoveAll(q => q.HasFinished);
                 }
-            } while (_lQueriers.Count > 0 || ndid < discoverNodes.Length);
+            } while (_lQueriers.Count > 0 || nodeIndex < discoverNodes.Length);
             NotifyProgress(100, "finished discovery");
             NotifyFinished();
         }
