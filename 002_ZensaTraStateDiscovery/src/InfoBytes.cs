@@ -112,7 +112,7 @@ namespace ZensaTra.StateDiscovery
         /// </summary>
         internal static ushort GetUShort(byte[] info, int pos)
         {
-            return (ushort)(info[pos] + ((ushort)(info[pos + 1] << 8)));
+            return (ushort)(info[pos] + (info[pos + 1] << 8));
         }
 
         /// <summary>

@@ -32,7 +32,7 @@ namespace ZensaTra.StateDiscovery.model {
                 if (portModeStr == "S3DPB" || portModeStr == "DPB") {
                     mode = S3PortMode.DPB;
                 } else {
-                    mode = (S3PortMode)Enum.Parse(typeof(S3PortMode), portModeStr.ToUpperInvariant());
+                    mode = (S3PortMode)Enum.Parse(typeof(S3PortMode), portModeStr);
                 }
                 switch (mode) {
                     case S3PortMode.DMX512:

@@ -128,7 +128,7 @@ namespace ZensaTra.StateDiscovery.state {
             if (resultState == DEFAULT_STATE) {
                 return new DeviceState(resultState.Color, "normal state");
             }
-            return new DeviceState(resultState.Color, resultState.ID.ToString() + " due to: " + stateReason);
+            return new DeviceState(resultState.Color, resultState.ID + " due to: " + stateReason);
         }
 
         public DeviceState GetPropertyState(String property, S3DPBDevice device) {
