@@ -162,11 +162,10 @@ namespace ZensaTra.StateDiscovery
                         _portRetries++;
                         var missingReplies = CleanupAndCountMissingReplies();
                         LogLine("Port based query round " + _portRetries);
-                        foreach (uint portnum in _s3dpbPortNumbers)
+                        foreach (uint port in _s3dpbPortNumbers)
                         {
-                            int port = (int)portnum;
                             if (missingReplies[port].Count > 0)
-                                _lQueries.AddLast(new StateQuery((uint)port));
+                                _lQueries.AddLast(new StateQuery(port));
                         }
                         Next();
                     }
@@ -194,12 +193,11 @@ namespace ZensaTra.StateDiscovery
                         _deviceRetries++;
                         var missingReplies = CleanupAndCountMissingReplies();
                         LogLine("Device based query round " + _deviceRetries);
-                        foreach (uint portnum in _s3dpbPortNumbers)
+                        foreach (uint port in _s3dpbPortNumbers)
                         {
-                            int port = (int)portnum;
                             foreach (uint dev in missingReplies[port])
                             {
-                                _lQueries.AddLast(new StateQuery((uint)port, dev));
+                                _lQueries.AddLast(new StateQuery(port, dev));
                             }
                         }
                         Next();

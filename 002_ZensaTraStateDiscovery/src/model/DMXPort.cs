@@ -19,8 +19,7 @@ namespace ZensaTra.StateDiscovery.model {
         public static DMXPort CreateFromXML(int portNr, int startUniverse, XElement xmlPort) {
             DMXPort port = null;
             try {
-                int startadress = (int)xmlPort.Attribute("StartAddress");
-                port = new DMXPort(portNr, startUniverse, startadress);
+                port = new DMXPort(portNr, startUniverse, (int)xmlPort.Attribute("StartAddress"));
             } catch {
                 port = null;
             }
