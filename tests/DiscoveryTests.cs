@@ -34,7 +34,7 @@ namespace PixelPatch.Tests {
   <S3Node Type='S3-Node1' FirmwareVersion='3.0.530'/>
 </Nodes>";
 
-        // 4.0.100 is kept (slip #1) and 3.0.530 dropped; the first device's 29 bytes come in two
+        // 4.0.100 is kept and 3.0.530 dropped; the first device's 29 bytes come in two
         // fragments and are joined.
         [Fact]
         public void DiscoveryFindsNodesAndDevicesAndDropsOldFirmware() {
@@ -54,7 +54,7 @@ namespace PixelPatch.Tests {
             }
         }
 
-        // Find #18: the node misses the 2 s timeout on port 0; its late reply for port 0 comes
+        // The node misses the 2 s timeout on port 0; its late reply for port 0 comes
         // after the query for port 1 has started and before that query's acknowledgement.
         [Fact]
         public void LateReplyOfATimedOutQueryIsNotTakenForTheNextQuery() {
@@ -95,7 +95,7 @@ namespace PixelPatch.Tests {
             socket.Send(data, data.Length, remote);
         }
 
-        // Slip #2: a reply whose middle fragment was lost must not complete.
+        // A reply whose middle fragment was lost must not complete.
         [Fact]
         public void LostMiddleFragmentSpoilsTheReply() {
             FragmentedBinaryReply reply = new FragmentedBinaryReply();

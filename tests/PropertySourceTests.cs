@@ -30,7 +30,7 @@ namespace PixelPatch.Tests {
             Assert.Null(Value("<Multiplication><PropertyField FieldID='0x4100'/></Multiplication>"));
             Assert.Null(Value(@"<Division><PropertyField FieldID='0x4001'/>
                 <Subtraction><PropertyField FieldID='0x4000'/><PropertyField FieldID='0x4000'/></Subtraction></Division>"));
-            // find #13: a division with one child has no value
+            // A division with one child has no value
             Assert.Null(Value("<Division><PropertyField FieldID='0x4001'/></Division>"));
             Assert.Throws<ArgumentException>(() => Value("<Subtraction><PropertyField FieldID='0x4001'/></Subtraction>"));
             Assert.Throws<ArgumentException>(() => Value("<Average/>"));
