@@ -672,11 +672,11 @@ namespace FennoVex
         }
 
         private void DrawingViewChangedHandler(object sender,
-            DrawingView oldview, DrawingView newView)
+            DrawingView oldView, DrawingView newView)
         {
             // Leaving the status view stops device discovery so that it only runs while that view
             // is shown.
-            switch (oldview)
+            switch (oldView)
             {
                 case DrawingView.Status:
                     _discoverModel.Stop();

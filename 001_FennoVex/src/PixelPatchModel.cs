@@ -394,18 +394,18 @@ namespace FennoVex
             // Relative elements that are kept lose their link to a predecessor that is about to be
             // deleted. This must happen before removal, while the predecessor's Selected flag
             // still marks it. Those elements then show NoPredecessor on the next summary.
-            foreach (ElementComponent nonSelecterEl in _components)
+            foreach (ElementComponent ec in _components)
             {
-                if (!nonSelecterEl.Selected)
+                if (!ec.Selected)
                 {
-                    Element el = nonSelecterEl as Element;
+                    Element el = ec as Element;
                     if (el != null)
                     {
                         RemovePredecessorIfNecessary(el);
                     }
                     else
                     {
-                        ElementGroup group = nonSelecterEl as ElementGroup;
+                        ElementGroup group = ec as ElementGroup;
                         foreach (Element groupEl in group.Elements)
                         {
                             RemovePredecessorIfNecessary(groupEl);
@@ -816,8 +816,8 @@ namespace FennoVex
             writer.WriteStartElement("ElementTemplates");
             foreach (string elType in usedElements)
             {
-                ElementDefinition el = _usedDefinitions[elType].ElementDefinition;
-                el.WriteToXML(writer);
+                ElementDefinition elDef = _usedDefinitions[elType].ElementDefinition;
+                elDef.WriteToXML(writer);
             }
             writer.WriteEndElement();//ElementTemplates
             writer.WriteStartElement("Elements");
@@ -1043,9 +1043,9 @@ namespace FennoVex
                 }
                 else if (ec is ElementGroup)
                 {
-                    foreach (Element pixel in ((ElementGroup)ec).Elements)
+                    foreach (Element groupEl in ((ElementGroup)ec).Elements)
                     {
-                        el = pixel;
+                        el = groupEl;
                         if (el.Layer == ly) el.Layer = newSelLayer;
                     }
                 }
@@ -1668,12 +1668,12 @@ namespace FennoVex
             Vector diff = el.Position - rotCenter;
             double len = Math.Sqrt(diff.X * diff.X + diff.Y * diff.Y);
             double angle = Math.Atan2(diff.Y, diff.X);
-            double angle2 = angle + rotAngle * Math.PI / 180;
+            double newAngle = angle + rotAngle * Math.PI / 180;
             // The angle is kept in the range (-π, π] before the new position is computed from
             // length and angle around the centre.
-            if (angle2 > Math.PI) angle2 -= Math.PI * 2;
-            else if (angle2 <= -Math.PI) angle2 += Math.PI * 2;
-            Vector newPos = new Vector(len * Math.Cos(angle2), len * Math.Sin(angle2));
+            if (newAngle > Math.PI) newAngle -= Math.PI * 2;
+            else if (newAngle <= -Math.PI) newAngle += Math.PI * 2;
+            Vector newPos = new Vector(len * Math.Cos(newAngle), len * Math.Sin(newAngle));
             el.Position = rotCenter + newPos;
             // The element's own rotation is increased by the same angle, so its orientation stays
             // consistent with its turned position.

@@ -759,20 +759,20 @@ namespace FennoVex.elements
         /// </summary>
         public override Rect PrintVisual(DrawingContext dc, PrintingOptions printOpts)
         {
-            Pen tmp = null;
+            Pen outlinePen = null;
             Brush fill = null;
             Brush ledBrush = null;
 
             if (printOpts.Colored)
             {
-                tmp = new Pen(new SolidColorBrush(OutlineColor), 5);
+                outlinePen = new Pen(new SolidColorBrush(OutlineColor), 5);
                 fill = new SolidColorBrush(FillColor);
                 if (printOpts.WithLEDs)
                     ledBrush = new SolidColorBrush(LEDColor);
             }
             else
             {
-                tmp = new Pen(Brushes.Black, 5);
+                outlinePen = new Pen(Brushes.Black, 5);
                 if (printOpts.WithLEDs)
                     ledBrush = Brushes.Black;
             }
@@ -782,14 +782,14 @@ namespace FennoVex.elements
 
             if (_elementDefinition.OutlineRectangle == Rect.Empty || _rotAngle != 0d)
             {
-                dc.DrawGeometry(fill, tmp, _outline);
+                dc.DrawGeometry(fill, outlinePen, _outline);
                 r = _outline.Bounds;
             }
             else
             {
                 r = _elementDefinition.OutlineRectangle;
                 r.Offset((Vector)_pos);
-                dc.DrawRectangle(fill, tmp, r);
+                dc.DrawRectangle(fill, outlinePen, r);
             }
 
             if (printOpts.WithLEDs)
@@ -813,11 +813,11 @@ namespace FennoVex.elements
                 }
                 else
                 {
-                    Point pos2;
+                    Point center;
                     foreach (GrabbingLED led in _elementDefinition.GrabbingLEDs)
                     {
-                        pos2 = Position + (Vector)led.Position - AnchorDisplacement;
-                        dc.DrawRectangle(ledBrush, null, new Rect(pos2.X - 3, pos2.Y - 3, 6, 6));
+                        center = Position + (Vector)led.Position - AnchorDisplacement;
+                        dc.DrawRectangle(ledBrush, null, new Rect(center.X - 3, center.Y - 3, 6, 6));
                     }
                 }
             }

@@ -14,7 +14,7 @@ namespace FennoVex.gui
     /// </summary>
     public partial class SourceResolutionTreeViewControl : UserControl
     {
-        public static readonly DependencyProperty SelectedDisplayProperty =
+        public static readonly DependencyProperty SelectedSourceResolutionProperty =
             DependencyProperty.Register("SelectedSourceResolution", typeof(SourceResolution), typeof(SourceResolutionTreeViewControl));
         
         /// <summary>
@@ -22,8 +22,8 @@ namespace FennoVex.gui
         /// </summary>
         public SourceResolution SelectedSourceResolution
         {
-            get { return (SourceResolution)GetValue(SelectedDisplayProperty); }
-            set { SetValue(SelectedDisplayProperty, value); }
+            get { return (SourceResolution)GetValue(SelectedSourceResolutionProperty); }
+            set { SetValue(SelectedSourceResolutionProperty, value); }
         }
 
         private PixelPatchModel _ppModel;
@@ -164,7 +164,7 @@ namespace FennoVex.gui
             pvd.ShowDialog();                
         }
 
-        private void SetModelFromDataContext(Object value, DependencyPropertyChangedEventArgs e)
+        private void SetModelFromDataContext(Object sender, DependencyPropertyChangedEventArgs e)
         {
             _ppModel = this.DataContext as PixelPatchModel;
         }         

@@ -94,14 +94,14 @@ namespace FennoVex.gui
         /// Wraps every pixel and makes the list the DataContext, which the list view binds to; an
         /// empty list shows an empty table.
         /// </summary>
-        public void SetPixelList(List<PatchedPixel> lPP)
+        public void SetPixelList(List<PatchedPixel> patchedPixels)
         {
-            List<PatchPixel> lpp = new List<PatchPixel>(); 
-            foreach (PatchedPixel pp in lPP)
+            List<PatchPixel> rows = new List<PatchPixel>(); 
+            foreach (PatchedPixel pp in patchedPixels)
             {
-                lpp.Add(new PatchPixel(pp));
+                rows.Add(new PatchPixel(pp));
             }
-            DataContext = lpp;
+            DataContext = rows;
         }
     }
    

@@ -14,7 +14,7 @@ namespace FennoVex.helper
             get; private set;
         }
 
-        public ElementDefinition LibraryDefiniton
+        public ElementDefinition LibraryDefinition
         {
             get; set;
         }

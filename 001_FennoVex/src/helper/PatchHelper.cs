@@ -24,10 +24,10 @@ namespace FennoVex.helper
         /// <returns></returns>
         static internal void AddPatchedPixels(List<PatchedPixel> list, Element el, ElementDefinition edef, AbstractSourceResolution srcRes)
         {
-            Point vec;
+            Point ledPos;
             foreach (GrabbingLED led in edef.GrabbingLEDs)
             {
-                vec = new Point(0.0, 0.0);
+                ledPos = new Point(0.0, 0.0);
                 // With rotation, the LED position relative to the anchor is turned into polar
                 // form, rotated by el.Rotation degrees, and turned back. Relative (1, 0) rotated
                 // by 90 becomes (0, 1).
@@ -39,16 +39,16 @@ namespace FennoVex.helper
                     double a = Math.Atan2(rel.Y, rel.X) + Math.PI * el.Rotation / 180.0;
                     if (a > Math.PI * 2.0)
                         a -= Math.PI * 2.0;
-                    vec = el.Position + new Vector(r * Math.Cos(a), r * Math.Sin(a));
+                    ledPos = el.Position + new Vector(r * Math.Cos(a), r * Math.Sin(a));
                 }
                 else
                 {
-                    vec = el.Position + (Vector)led.Position - el.AnchorDisplacement;
+                    ledPos = el.Position + (Vector)led.Position - el.AnchorDisplacement;
                 }
 
                 // calculate the offset
-                Vector offs = new Vector(vec.X - (srcRes.TotalOffsetX * srcRes.ScaleX),
-                                         vec.Y - (srcRes.TotalOffsetY * srcRes.ScaleY));
+                Vector offs = new Vector(ledPos.X - (srcRes.TotalOffsetX * srcRes.ScaleX),
+                                         ledPos.Y - (srcRes.TotalOffsetY * srcRes.ScaleY));
                 // calculate the pixel coordinates
                 int x = (int)Math.Round(offs.X / srcRes.ScaleX, MidpointRounding.AwayFromZero);
                 // Both axes round half away from zero, so 2.5 becomes 3 and -0.5 becomes -1; the
@@ -80,10 +80,10 @@ namespace FennoVex.helper
         /// </summary>
         static internal void AddPatchedPixels(List<PatchedPixel> list, Element el, Vector vec, ElementDefinition edef, AbstractSourceResolution srcRes)
         {
-            Point vec2;
+            Point ledPos;
             foreach (GrabbingLED led in edef.GrabbingLEDs)
             {
-                vec2 = new Point(0.0, 0.0);
+                ledPos = new Point(0.0, 0.0);
                 if (el.Rotation != 0.0)
                 {
                     // rotate the point (cartesian to
@@ -92,16 +92,16 @@ namespace FennoVex.helper
                     double a = Math.Atan2(rel.Y, rel.X) + Math.PI * el.Rotation / 180.0;
                     if (a > Math.PI * 2.0)
                         a -= Math.PI * 2.0;
-                    vec2 = el.Position + vec + new Vector(r * Math.Cos(a), r * Math.Sin(a));
+                    ledPos = el.Position + vec + new Vector(r * Math.Cos(a), r * Math.Sin(a));
                 }
                 else
                 {
-                    vec2 = el.Position + vec + (Vector)led.Position - el.AnchorDisplacement;
+                    ledPos = el.Position + vec + (Vector)led.Position - el.AnchorDisplacement;
                 }
 
                 // calculate the offset
-                Vector offs = new Vector(vec2.X - (srcRes.TotalOffsetX * srcRes.ScaleX),
-                                         vec2.Y - (srcRes.TotalOffsetY * srcRes.ScaleY));
+                Vector offs = new Vector(ledPos.X - (srcRes.TotalOffsetX * srcRes.ScaleX),
+                                         ledPos.Y - (srcRes.TotalOffsetY * srcRes.ScaleY));
                 // calculate the pixel coordinates
                 int x = (int)Math.Round(offs.X / srcRes.ScaleX, MidpointRounding.AwayFromZero);
                 int y = (int)Math.Round(offs.Y / srcRes.ScaleY, MidpointRounding.AwayFromZero);

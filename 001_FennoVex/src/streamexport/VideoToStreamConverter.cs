@@ -306,16 +306,16 @@ namespace FennoVex.streamexport {
             _frameTime = SampleTime;
             if (_frameTime == 0.0) return 0;
             Marshal.Copy(pBuffer, _frameBuffer, 0, BufferLen);
-            int intensity;
+            int row;
             
             // generate stream data
             for (int universeNo = 0; universeNo < _universePatches.Length; universeNo++) {
                 // The universe number is the array index, and null entries produce no record.
                 if (_universePatches[universeNo] != null) {
                     foreach (PatchedPixel led in _universePatches[universeNo].PatchedLEDs) {
-                        // intensity holds the buffer row here. Image row Y is buffer row height -
-                        // Y - 1, so with height 480, Y 0 maps to row 479.
-                        intensity = _videoHeight - led.Position.Y - 1;
+                        // Image row Y is buffer row height - Y - 1, so with height 480, Y 0
+                        // maps to row 479.
+                        row = _videoHeight - led.Position.Y - 1;
                         switch (led.Type) {
                             case LEDType.RGB:
                             // RGBU writes only three channels, so its fourth channel stays 0 from
@@ -324,22 +324,22 @@ namespace FennoVex.streamexport {
                                 // Offset +2 is red in B, G, R order. Scaling is integer math in
                                 // int, for example 200 * 128 / 255 = 100. With 255 * 255 / 255 =
                                 // 255 it never exceeds a byte.
-                                _streamDataBuffer[led.Channel] = (byte)((_frameBuffer[intensity * _stride + led.Position.X * 3 + 2] * _intensity / 255));
-                                _streamDataBuffer[led.Channel + 1] = (byte)((_frameBuffer[intensity * _stride + led.Position.X * 3 + 1] * _intensity / 255));
-                                _streamDataBuffer[led.Channel + 2] = (byte)((_frameBuffer[intensity * _stride + led.Position.X * 3] * _intensity / 255));
+                                _streamDataBuffer[led.Channel] = (byte)((_frameBuffer[row * _stride + led.Position.X * 3 + 2] * _intensity / 255));
+                                _streamDataBuffer[led.Channel + 1] = (byte)((_frameBuffer[row * _stride + led.Position.X * 3 + 1] * _intensity / 255));
+                                _streamDataBuffer[led.Channel + 2] = (byte)((_frameBuffer[row * _stride + led.Position.X * 3] * _intensity / 255));
                                 break;
                             case LEDType.W:
                             case LEDType.Wp:
-                                _streamDataBuffer[led.Channel] = (byte)((ConvertRGBToMonochrome(_frameBuffer, intensity * _stride + led.Position.X * 3) * _intensity / 255));
+                                _streamDataBuffer[led.Channel] = (byte)((ConvertRGBToMonochrome(_frameBuffer, row * _stride + led.Position.X * 3) * _intensity / 255));
                                 break;
                             case LEDType.R:
-                                _streamDataBuffer[led.Channel] = (byte)((_frameBuffer[intensity * _stride + led.Position.X * 3 + 2] * _intensity / 255));
+                                _streamDataBuffer[led.Channel] = (byte)((_frameBuffer[row * _stride + led.Position.X * 3 + 2] * _intensity / 255));
                                 break;
                             case LEDType.G:
-                                _streamDataBuffer[led.Channel] = (byte)((_frameBuffer[intensity * _stride + led.Position.X * 3 + 1] * _intensity / 255));
+                                _streamDataBuffer[led.Channel] = (byte)((_frameBuffer[row * _stride + led.Position.X * 3 + 1] * _intensity / 255));
                                 break;
                             case LEDType.B:
-                                _streamDataBuffer[led.Channel] = (byte)((_frameBuffer[intensity * _stride + led.Position.X * 3] * _intensity / 255));
+                                _streamDataBuffer[led.Channel] = (byte)((_frameBuffer[row * _stride + led.Position.X * 3] * _intensity / 255));
                                 break;
                         }
                     }

@@ -45,14 +45,14 @@ namespace FennoVex.gui.converter {
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) {
             PointCollection pnts = value as PointCollection;
             if (pnts != null) {
-                Point[] vecs = new Point[pnts.Count];
+                Point[] points = new Point[pnts.Count];
 
                 Int32 i = 0;
-                foreach (Point v in pnts) {
-                    vecs[i++] = v;
+                foreach (Point p in pnts) {
+                    points[i++] = p;
                 }
 
-                return vecs;
+                return points;
             }
 
             return DependencyProperty.UnsetValue;

@@ -101,11 +101,11 @@ namespace FennoVex.gui.definitions {
                     !isDragging &&
                     def != null) {
 
-                    Point mDP = eArgs.GetPosition(null);
+                    Point mousePosition = eArgs.GetPosition(null);
                     // mouseDownPoint is never assigned here and stays at its default, so the
                     // distance is measured from that point.
-                    if (Math.Abs(mDP.X - this.mouseDownPoint.X) > SystemParameters.MinimumHorizontalDragDistance ||
-                        Math.Abs(mDP.Y - this.mouseDownPoint.Y) > SystemParameters.MinimumVerticalDragDistance) {
+                    if (Math.Abs(mousePosition.X - this.mouseDownPoint.X) > SystemParameters.MinimumHorizontalDragDistance ||
+                        Math.Abs(mousePosition.Y - this.mouseDownPoint.Y) > SystemParameters.MinimumVerticalDragDistance) {
 
                         isDragging = true;
 

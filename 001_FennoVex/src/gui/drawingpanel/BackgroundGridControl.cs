@@ -101,10 +101,10 @@ namespace FennoVex.gui.drawingpanel
 			while (w < 10.0) w *= 2.0;
 			// Remainder of Origin modulo the spacing, so one dot lines up with Origin; e.g. X 37,
 			// w 10 gives 7.
-			double fLi = Math.Floor(Origin.X/w);
-			double fTo = Origin.X-fLi*w;
-			fLi = Math.Floor(Origin.Y/w);
-			double fTp = Origin.Y-fLi*w;
+			double cells = Math.Floor(Origin.X/w);
+			double offsetX = Origin.X-cells*w;
+			cells = Math.Floor(Origin.Y/w);
+			double offsetY = Origin.Y-cells*w;
 			GeometryDrawing rectDC = new GeometryDrawing(new SolidColorBrush(Colors.White), null,
 				new RectangleGeometry(new Rect(0, 0, 1.0, 1.0)));
 			DrawingBrush db = new DrawingBrush(rectDC);
@@ -115,7 +115,7 @@ namespace FennoVex.gui.drawingpanel
 			db.AlignmentX = AlignmentX.Left;
 			db.AlignmentY = AlignmentY.Top;
 			// Shifted by 1 more so the 1-pixel dot is placed just before the grid line.
-			_transTl = new TranslateTransform(fTo-1,fTp-1);
+			_transTl = new TranslateTransform(offsetX-1,offsetY-1);
 			db.Transform = _transTl;
 			_brushGrid = db;
 		}
@@ -126,13 +126,13 @@ namespace FennoVex.gui.drawingpanel
 		private void UpdateGridPosition() {
 			double w = GridSize/Scale;
 			while (w < 10.0) w *= 2.0;
-			double fLi = Math.Floor(Origin.X/w);
-			double fTo = Origin.X-fLi*w;
-			fLi = Math.Floor(Origin.Y/w);
-			double fTp = Origin.Y-fLi*w;
+			double cells = Math.Floor(Origin.X/w);
+			double offsetX = Origin.X-cells*w;
+			cells = Math.Floor(Origin.Y/w);
+			double offsetY = Origin.Y-cells*w;
 			// Changes the existing transform in place, so no new brush is needed.
-			_transTl.X = fTo-1;
-			_transTl.Y = fTp-1;
+			_transTl.X = offsetX-1;
+			_transTl.Y = offsetY-1;
 		}
  
 		private Brush _brushGrid;

@@ -133,11 +133,11 @@ namespace FennoVex.gui.drawingpanel {
 		}
 
 		private static void OriginChangedCB(DependencyObject depObj, DependencyPropertyChangedEventArgs eArgs) {
-			var aa = (depObj as LiveViewControl);
+			var liveView = (depObj as LiveViewControl);
 
-			aa.UpdateNonVideoBackground();
-			aa.UpdateVideo();
-			aa.UpdateTranslateTransform();
+			liveView.UpdateNonVideoBackground();
+			liveView.UpdateVideo();
+			liveView.UpdateTranslateTransform();
 		}
 
 		void UpdateTranslateTransform() {
@@ -148,11 +148,11 @@ namespace FennoVex.gui.drawingpanel {
 
 
 		private static void ScaleChangedCB(DependencyObject depObj, DependencyPropertyChangedEventArgs eArgs) {
-			var aa = (depObj as LiveViewControl);
+			var liveView = (depObj as LiveViewControl);
 
-			aa.UpdateNonVideoBackground();
-			aa.UpdateVideo();
-			aa.UpdateScaleTransform();
+			liveView.UpdateNonVideoBackground();
+			liveView.UpdateVideo();
+			liveView.UpdateScaleTransform();
 		}
 
 		void UpdateScaleTransform() {
@@ -164,53 +164,53 @@ namespace FennoVex.gui.drawingpanel {
 
 
 		private static void ResolutionChangedCB(DependencyObject depObj, DependencyPropertyChangedEventArgs eArgs) {
-			var aa = (depObj as LiveViewControl);
+			var liveView = (depObj as LiveViewControl);
 
-			if (aa != null) {
+			if (liveView != null) {
 				// Unhook the replaced resolution so its later changes no longer move this control.
 				if (eArgs.OldValue != null) {
-					((AbstractSourceResolution) eArgs.OldValue).PropertyChanged -= aa.ScreenPropertyChangedHandler;
+					((AbstractSourceResolution) eArgs.OldValue).PropertyChanged -= liveView.ScreenPropertyChangedHandler;
 				}
 
 				var newScreen = eArgs.NewValue as AbstractSourceResolution;
 
 				if (newScreen != null) {
-					newScreen.PropertyChanged += aa.ScreenPropertyChangedHandler;
+					newScreen.PropertyChanged += liveView.ScreenPropertyChangedHandler;
 					// May be hidden again just below if the sizes do not match.
-					if (aa._videoDirectoryIndex > -1)
-						aa._video.Visibility = Visibility.Visible;
+					if (liveView._videoDirectoryIndex > -1)
+						liveView._video.Visibility = Visibility.Visible;
 
-					if (!aa.AllowScaling && aa._video.Source != null && (aa._video.NaturalVideoWidth != newScreen.Resolution.Width || aa._video.NaturalVideoHeight != newScreen.Resolution.Height)) {
-						aa._video.Visibility = Visibility.Hidden;
-						aa._novideoBG.Visibility = Visibility.Visible;
+					if (!liveView.AllowScaling && liveView._video.Source != null && (liveView._video.NaturalVideoWidth != newScreen.Resolution.Width || liveView._video.NaturalVideoHeight != newScreen.Resolution.Height)) {
+						liveView._video.Visibility = Visibility.Hidden;
+						liveView._novideoBG.Visibility = Visibility.Visible;
 
-						aa._video.Stop();
-						aa._positionUpdateTimer.IsEnabled = false;
-						MessageBox.Show(Window.GetWindow(aa), "Selected Resolution does not match video resolution (" + aa._video.NaturalVideoWidth + "x" + aa._video.NaturalVideoHeight + ").\nEither choose matching screen resolution and video or allow scaling.", "Resolution mismatch", MessageBoxButton.OK, MessageBoxImage.Warning);
+						liveView._video.Stop();
+						liveView._positionUpdateTimer.IsEnabled = false;
+						MessageBox.Show(Window.GetWindow(liveView), "Selected Resolution does not match video resolution (" + liveView._video.NaturalVideoWidth + "x" + liveView._video.NaturalVideoHeight + ").\nEither choose matching screen resolution and video or allow scaling.", "Resolution mismatch", MessageBoxButton.OK, MessageBoxImage.Warning);
 					}
 					else {
-						if (aa._video.Source != null) {
-							aa._video.Visibility = Visibility.Visible;
-							aa._novideoBG.Visibility = Visibility.Hidden;
+						if (liveView._video.Source != null) {
+							liveView._video.Visibility = Visibility.Visible;
+							liveView._novideoBG.Visibility = Visibility.Hidden;
 
-							aa._video.Play();
-							aa._positionUpdateTimer.IsEnabled = true;
+							liveView._video.Play();
+							liveView._positionUpdateTimer.IsEnabled = true;
 						}
 					}
 				}
 				else {
 					// With no resolution there is no place to draw, so the video and the
 					// background are both hidden.
-					aa._video.Visibility = Visibility.Hidden;
-					aa._novideoBG.Visibility = Visibility.Hidden;
+					liveView._video.Visibility = Visibility.Hidden;
+					liveView._novideoBG.Visibility = Visibility.Hidden;
 
-					aa._video.Stop();
-					aa._positionUpdateTimer.IsEnabled = false;
+					liveView._video.Stop();
+					liveView._positionUpdateTimer.IsEnabled = false;
 				}
 
 				// Place the video and background only after visibility has been decided.
-				aa.UpdateNonVideoBackground();
-				aa.UpdateVideo();
+				liveView.UpdateNonVideoBackground();
+				liveView.UpdateVideo();
 			}
 		}
 
@@ -223,58 +223,58 @@ namespace FennoVex.gui.drawingpanel {
 
 
 		private static void VideoSourceChangedCB(DependencyObject depObj, DependencyPropertyChangedEventArgs eArgs) {
-			var aa = (depObj as LiveViewControl);
-			if (aa != null && eArgs.NewValue != null) {
-				var oldName = (string) eArgs.NewValue;
+			var liveView = (depObj as LiveViewControl);
+			if (liveView != null && eArgs.NewValue != null) {
+				var fileName = (string) eArgs.NewValue;
 				// LoadedBehavior is Manual, so playback must be started explicitly. The size check
 				// runs later in MediaLoadedHandler.
-				aa._video.Source = new Uri((string) eArgs.NewValue);
-				aa._video.Play();
+				liveView._video.Source = new Uri((string) eArgs.NewValue);
+				liveView._video.Play();
 
 				// The folder listing is read again only when the folder changes. Files added later
 				// to the same folder are not seen. GetFiles lists every file, not just videos.
-				string newDirName = Path.GetDirectoryName(oldName);
-				if (aa._videoDirectory != newDirName) {
-					aa._videoDirectory = newDirName;
-					aa._videoFileNames = Directory.GetFiles(newDirName);
+				string newDirName = Path.GetDirectoryName(fileName);
+				if (liveView._videoDirectory != newDirName) {
+					liveView._videoDirectory = newDirName;
+					liveView._videoFileNames = Directory.GetFiles(newDirName);
 				}
 				// An exact string match. If there is none, the previous index is kept.
-				for (int i = 0; i < aa._videoFileNames.Length; i++) {
-					if (aa._videoFileNames[i] == oldName) {
-						aa._videoDirectoryIndex = i;
+				for (int i = 0; i < liveView._videoFileNames.Length; i++) {
+					if (liveView._videoFileNames[i] == fileName) {
+						liveView._videoDirectoryIndex = i;
 						break;
 					}
 				}
 
-				aa._positionUpdateTimer.IsEnabled = true;
+				liveView._positionUpdateTimer.IsEnabled = true;
 			}
 			else if (eArgs.NewValue == null) {
-				aa._positionUpdateTimer.IsEnabled = false;
-				aa._novideoBG.Visibility = Visibility.Visible;
+				liveView._positionUpdateTimer.IsEnabled = false;
+				liveView._novideoBG.Visibility = Visibility.Visible;
 			}
 		}
 
 		private static void AllowScalingChangedCB(DependencyObject depObj, DependencyPropertyChangedEventArgs eArgs) {
-			var aa = (depObj as LiveViewControl);
+			var liveView = (depObj as LiveViewControl);
 
-			if (aa != null) {
+			if (liveView != null) {
 				if ((bool) eArgs.NewValue) {
-					if (aa._video.Source != null) {
-						aa._video.Visibility = Visibility.Visible;
-						aa._novideoBG.Visibility = Visibility.Hidden;
+					if (liveView._video.Source != null) {
+						liveView._video.Visibility = Visibility.Visible;
+						liveView._novideoBG.Visibility = Visibility.Hidden;
 
-						aa._video.Play();
-						aa._positionUpdateTimer.IsEnabled = true;
+						liveView._video.Play();
+						liveView._positionUpdateTimer.IsEnabled = true;
 					}
 				}
 				else {
-					if (aa._video.Source != null && aa.SelectedResolution != null && (aa._video.NaturalVideoWidth != aa.SelectedResolution.Resolution.Width || aa._video.NaturalVideoHeight != aa.SelectedResolution.Resolution.Height)) {
-						aa._video.Stop();
-						aa._positionUpdateTimer.IsEnabled = false;
-						aa._video.Visibility = Visibility.Hidden;
-						aa._novideoBG.Visibility = Visibility.Visible;
+					if (liveView._video.Source != null && liveView.SelectedResolution != null && (liveView._video.NaturalVideoWidth != liveView.SelectedResolution.Resolution.Width || liveView._video.NaturalVideoHeight != liveView.SelectedResolution.Resolution.Height)) {
+						liveView._video.Stop();
+						liveView._positionUpdateTimer.IsEnabled = false;
+						liveView._video.Visibility = Visibility.Hidden;
+						liveView._novideoBG.Visibility = Visibility.Visible;
 
-						MessageBox.Show(Window.GetWindow(aa), "You switched off scaling, but the size of the current video (" + aa._video.NaturalVideoWidth + "x" + aa._video.NaturalVideoHeight + ") does not match the " + "selected source resolution (" + aa.SelectedResolution.Resolution.Width + "x" + aa.SelectedResolution.Resolution.Height + ").\n" + "Either choose a matching source resolution or load a matching video file or allow scaling.", "Resolution mismatch", MessageBoxButton.OK, MessageBoxImage.Warning);
+						MessageBox.Show(Window.GetWindow(liveView), "You switched off scaling, but the size of the current video (" + liveView._video.NaturalVideoWidth + "x" + liveView._video.NaturalVideoHeight + ") does not match the " + "selected source resolution (" + liveView.SelectedResolution.Resolution.Width + "x" + liveView.SelectedResolution.Resolution.Height + ").\n" + "Either choose a matching source resolution or load a matching video file or allow scaling.", "Resolution mismatch", MessageBoxButton.OK, MessageBoxImage.Warning);
 					}
 				}
 

@@ -121,8 +121,8 @@ namespace FennoVex.gui.drawingpanel
             double y = ((double) res.OffsetY - 0.5) * (double) res.ScaleY / 10.0;
 
 
-            DrawingVisual rect = new DrawingVisual();
-            using (DrawingContext dc = rect.RenderOpen())
+            DrawingVisual visual = new DrawingVisual();
+            using (DrawingContext dc = visual.RenderOpen())
             {
                 // Line width and font size grow with Scale, which cancels the 10/Scale transform,
                 // so strokes and labels keep the same on-screen size at every zoom.
@@ -136,7 +136,7 @@ namespace FennoVex.gui.drawingpanel
                 // The label is lifted one font height above the rectangle's top edge.
                 dc.DrawText(text, new Point(x + 4.0, y - 2.0*Scale));
             }
-            return rect;
+            return visual;
         }
 
         protected override int VisualChildrenCount
@@ -173,13 +173,13 @@ namespace FennoVex.gui.drawingpanel
 
         private static void ScaleChangedCB(DependencyObject depObj, DependencyPropertyChangedEventArgs eArgs)
         {
-            SourceResolutionsDrawingControl controller = depObj as SourceResolutionsDrawingControl;
-            if (controller != null)
+            SourceResolutionsDrawingControl drawingControl = depObj as SourceResolutionsDrawingControl;
+            if (drawingControl != null)
             {
                 // Visuals are rebuilt, not just re-transformed, because pen width and font size
                 // are baked in from Scale when each visual is drawn.
-                controller.UpdateVisuals();
-               controller.UpdateScaleTransform();
+                drawingControl.UpdateVisuals();
+               drawingControl.UpdateScaleTransform();
             }
         }
 
