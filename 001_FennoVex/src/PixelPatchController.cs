@@ -278,7 +278,7 @@ namespace FennoVex
                 }
                 else if (comp is ElementGroup)
                 {
-                    foreach (Element e in ((ElementGroup)comp).Elements)
+                    foreach (Element e in comp.Elements)
                         if (e.Predecessor == predecessor)
                             e.Predecessor = null;
                 }

@@ -1824,7 +1824,7 @@ namespace FennoVex
                 SourceResolution newSrc = (SourceResolution)src.Copy();
                 // The same rule applies to the source resolution that raised the change: its old
                 // scale, offset or colour goes back into the copy.
-                if ((object)src == sender)
+                if (src == sender)
                 {
                     switch (propertyName)
                     {

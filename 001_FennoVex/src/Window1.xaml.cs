@@ -535,7 +535,7 @@ namespace FennoVex
                                 }
                             }
                             else if (component is ElementGroup)
-                                foreach (Element element in ((ElementGroup)component).Elements)
+                                foreach (Element element in component.Elements)
                                 {
                                     if (element.AddressingMode == AddressingModes.Relative && element.Predecessor != null)
                                         dc.DrawLine(connPen, element.FirstLEDPosition, element.Predecessor.LastLEDPosition);
@@ -562,7 +562,7 @@ namespace FennoVex
                             {
                                 Element element = (Element)component;
                                 if (element.AddressingMode == AddressingModes.Relative && element.Predecessor != null)
-                                    dc.DrawLine(connPen, ((Element)component).FirstLEDPosition, ((Element)component).Predecessor.LastLEDPosition);
+                                    dc.DrawLine(connPen, element.FirstLEDPosition, element.Predecessor.LastLEDPosition);
                                 else if (element.AddressingMode == AddressingModes.Fixed)
                                 {
                                     Rect rct = element.Bounds;
@@ -576,7 +576,7 @@ namespace FennoVex
                                 }
                             }
                             else if (component is ElementGroup)
-                                foreach (Element element in ((ElementGroup)component).Elements)
+                                foreach (Element element in component.Elements)
                                 {
                                     if (element.AddressingMode == AddressingModes.Relative && element.Predecessor != null)
                                         dc.DrawLine(connPen, element.FirstLEDPosition, element.Predecessor.LastLEDPosition);
@@ -605,7 +605,7 @@ namespace FennoVex
                                 {
                                     Element element = (Element)component;
                                     if (element.AddressingMode == AddressingModes.Relative && element.Predecessor != null)
-                                        dc.DrawLine(connPen, ((Element)component).FirstLEDPosition, ((Element)component).Predecessor.LastLEDPosition);
+                                        dc.DrawLine(connPen, element.FirstLEDPosition, element.Predecessor.LastLEDPosition);
                                     else if (element.AddressingMode == AddressingModes.Fixed)
                                     {
                                         Rect rct = element.Bounds;
@@ -619,7 +619,7 @@ namespace FennoVex
                                     }
                                 }
                                 else if (component is ElementGroup)
-                                    foreach (Element element in ((ElementGroup)component).Elements)
+                                    foreach (Element element in component.Elements)
                                     {
                                         if (element.AddressingMode == AddressingModes.Relative && element.Predecessor != null)
                                             dc.DrawLine(connPen, element.FirstLEDPosition, element.Predecessor.LastLEDPosition);

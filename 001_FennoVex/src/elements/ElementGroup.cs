@@ -90,7 +90,7 @@ namespace FennoVex.elements {
                 foreach(Element el in _elements) {
                     if (l == null) l = el.Layer;
                     else
-                        if ((object)l != (object)el.Layer) {
+                        if (l != el.Layer) {
                             l = null;
                             break;
                         }

@@ -32,8 +32,8 @@ namespace FennoVex.gui
             }
         }
         public System.Drawing.Size Resolution { get { return new System.Drawing.Size(tbWidth.Value, tbHeight.Value); } }
-        public Vector Offset { get { return new Vector((double)nudOffsetX.Value, (double)nudOffsetY.Value); } }
-        public Vector Scale { get { return new Vector((double)nudScaleX.Value, (double)nudScaleY.Value); } }
+        public Vector Offset { get { return new Vector(nudOffsetX.Value, nudOffsetY.Value); } }
+        public Vector Scale { get { return new Vector(nudScaleX.Value, nudScaleY.Value); } }
         
         public NewSourceResolutionDialog()
         {

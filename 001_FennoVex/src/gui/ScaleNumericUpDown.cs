@@ -17,7 +17,7 @@ namespace FennoVex.gui
 
             UpDownEvent += delegate(object sender, DoubleNumericUpDownEventArgs eArgs)
             {
-                double old = (double)eArgs.OldValue;
+                double old = eArgs.OldValue;
 
                 if (eArgs.IsUp)
                 {

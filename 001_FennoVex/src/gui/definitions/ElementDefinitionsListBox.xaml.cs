@@ -77,7 +77,7 @@ namespace FennoVex.gui.definitions
                 LibraryElementDefinitionViewModel viewModel = null;
                 if (stackPanel != null)
                 {
-                    viewModel = ((KeyValuePair<string, LibraryElementDefinitionViewModel>)stackPanel.DataContext).Value as LibraryElementDefinitionViewModel;
+                    viewModel = ((KeyValuePair<string, LibraryElementDefinitionViewModel>)stackPanel.DataContext).Value;
                 }
 
                 if (eArgs.ChangedButton == MouseButton.Left && !isDragging && viewModel != null)

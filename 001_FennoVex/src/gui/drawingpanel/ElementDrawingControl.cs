@@ -86,9 +86,7 @@ namespace FennoVex.gui.drawingpanel
             DrawingVisual v;
             foreach (Visual vis in _elementList)
             {
-                // Only DrawingVisuals are ever added, so this cast holds.
-                v = (DrawingVisual)vis;
-                RemoveVisualChild(v);
+                RemoveVisualChild(vis);
             }
             _elementList.Clear();
 

@@ -113,12 +113,12 @@ namespace FennoVex.gui.drawingpanel
         {
             // Resolution pixels are multiplied by the per-axis scale and divided by 10; e.g. width
             // 1920 at ScaleX 1 gives 192 units.
-            double w = ((double) res.Resolution.Width * (double) res.ScaleX) / 10.0;
-            double h = ((double) res.Resolution.Height * (double) res.ScaleY) / 10.0;
+            double w = (res.Resolution.Width * res.ScaleX) / 10.0;
+            double h = (res.Resolution.Height * res.ScaleY) / 10.0;
             // The half-pixel shift puts the outline on pixel edges, not centres; offset 0 at
             // ScaleX 1 gives x = -0.05.
-            double x = ((double) res.OffsetX - 0.5) * (double) res.ScaleX / 10.0;
-            double y = ((double) res.OffsetY - 0.5) * (double) res.ScaleY / 10.0;
+            double x = (res.OffsetX - 0.5) * res.ScaleX / 10.0;
+            double y = (res.OffsetY - 0.5) * res.ScaleY / 10.0;
 
 
             DrawingVisual visual = new DrawingVisual();
