@@ -585,9 +585,8 @@ namespace FennoVex
         {
           foreach (GrabbingLED grabLed in ed.GrabbingLEDs)
           {
-            GrabbingLED gl = grabLed;
-            int univ = el.Universe + gl.Universe;
-            int chan = el.StartAddress + gl.Channel;
+            int univ = el.Universe + grabLed.Universe;
+            int chan = el.StartAddress + grabLed.Channel;
 
             _dataSelectionBuffer[univ][chan] = _selectionCol.R;
             _dataSelectionBuffer[univ][chan + 1] = _selectionCol.G;
@@ -600,9 +599,8 @@ namespace FennoVex
         {
           foreach (GrabbingLED grabLed in ed.GrabbingLEDs)
           {
-            GrabbingLED gl = grabLed;
-            int univ = el.Universe + gl.Universe;
-            int chan = el.StartAddress + gl.Channel;
+            int univ = el.Universe + grabLed.Universe;
+            int chan = el.StartAddress + grabLed.Channel;
 
             _dataSelectionBuffer[univ][chan] = _selectionMonochrome;
 

@@ -1045,8 +1045,7 @@ namespace FennoVex
                 {
                     foreach (Element groupEl in ((ElementGroup)ec).Elements)
                     {
-                        el = groupEl;
-                        if (el.Layer == ly) el.Layer = newSelLayer;
+                        if (groupEl.Layer == ly) groupEl.Layer = newSelLayer;
                     }
                 }
             }
@@ -1418,7 +1417,6 @@ namespace FennoVex
 
         internal void UpdateDMXSummary()
         {
-            DateTime time = DateTime.Now;
             //num of elements used per channel (absolute addresses):
             Array.Clear(_dmxChannelsElementCount, 0, _dmxChannelsElementCount.Length);
             //0 if "used" (by any element), 1 if more than 1 element present:
@@ -1445,7 +1443,6 @@ namespace FennoVex
             foreach (ElementComponent ec in _components)
                 foreach (Element el in ec.Elements)
                     UpdateDMX_MarkElement(el);
-            TimeSpan span = DateTime.Now - time;
         }
 
         private void CheckAddress(Element el)

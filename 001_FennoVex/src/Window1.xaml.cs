@@ -466,17 +466,15 @@ namespace FennoVex
 
                 if (dialog.SelectedPrintRange == PrintPropertiesDialog.PrintRange.All)
                 {
-                    foreach (ElementComponent ce in _controller.Model.Components)
+                    foreach (ElementComponent component in _controller.Model.Components)
                     {
-                        ElementComponent component = ce;
                         boundingBox.Union(component.PrintVisual(dc, options));
                     }
                 }
                 else if (dialog.SelectedPrintRange == PrintPropertiesDialog.PrintRange.Selected)
                 {
-                    foreach (ElementComponent ce in _controller.Model.SelectedComponents)
+                    foreach (ElementComponent component in _controller.Model.SelectedComponents)
                     {
-                        ElementComponent component = ce;
                         boundingBox.Union(component.PrintVisual(dc, options));
                     }
                 }
@@ -487,9 +485,8 @@ namespace FennoVex
                     // the print bounds, and it also filters which components and links are printed
                     // below.
                     boundingBox = new Rect(new Point(pnlDrawingNG.Origin.X * -pnlDrawingNG.Scale, pnlDrawingNG.Origin.Y * -pnlDrawingNG.Scale), new Point((pnlDrawingNG._drawingSpace.ActualWidth - pnlDrawingNG.Origin.X) * pnlDrawingNG.Scale, (pnlDrawingNG._drawingSpace.ActualHeight - pnlDrawingNG.Origin.Y) * pnlDrawingNG.Scale));
-                    foreach (ElementComponent ce in _controller.Model.Components)
+                    foreach (ElementComponent component in _controller.Model.Components)
                     {
-                        ElementComponent component = ce;
                         if (component.IsWithin(boundingBox))
                         {
                             component.PrintVisual(dc, options);
@@ -507,9 +504,8 @@ namespace FennoVex
                     Brush fixedElementBrush = new SolidColorBrush(Color.FromArgb(128, 255, 0, 255));
                     if (dialog.SelectedPrintRange == PrintPropertiesDialog.PrintRange.All)
                     {
-                        foreach (ElementComponent ce in _controller.Model.Components)
+                        foreach (ElementComponent component in _controller.Model.Components)
                         {
-                            ElementComponent component = ce;
                             if (component is Element)
                             {
                                 Element element = (Element)component;
@@ -555,9 +551,8 @@ namespace FennoVex
                     }
                     else if (dialog.SelectedPrintRange == PrintPropertiesDialog.PrintRange.Selected)
                     {
-                        foreach (ElementComponent ce in _controller.Model.SelectedComponents)
+                        foreach (ElementComponent component in _controller.Model.SelectedComponents)
                         {
-                            ElementComponent component = ce;
                             if (component is Element)
                             {
                                 Element element = (Element)component;
@@ -596,9 +591,8 @@ namespace FennoVex
                     }
                     else if (dialog.SelectedPrintRange == PrintPropertiesDialog.PrintRange.CurrentSection)
                     {
-                        foreach (ElementComponent ce in _controller.Model.Components)
+                        foreach (ElementComponent component in _controller.Model.Components)
                         {
-                            ElementComponent component = ce;
                             if (component.IsWithin(boundingBox))
                             {
                                 if (component is Element)

@@ -156,15 +156,13 @@ namespace FennoVex.elements
 			// universe first, then by channel. The else branch is enough because a LED that
 			// becomes the new minimum cannot also exceed the seeded maximum.
 			GrabbingLED min = _grabbingLEDs.First.Value, 
-			            max = _grabbingLEDs.Last.Value,
-			            cur;
+			            max = _grabbingLEDs.Last.Value;
 			foreach(GrabbingLED led in _grabbingLEDs)
 			{
-				cur = led;
-				if(cur.Universe < min.Universe || (cur.Universe == min.Universe && cur.Channel < min.Channel))
-					min = cur;
-				else if(cur.Universe > max.Universe || (cur.Universe == max.Universe && cur.Channel > max.Channel))
-					max = cur;
+				if(led.Universe < min.Universe || (led.Universe == min.Universe && led.Channel < min.Channel))
+					min = led;
+				else if(led.Universe > max.Universe || (led.Universe == max.Universe && led.Channel > max.Channel))
+					max = led;
 			}
 			_firstLED = min;
 			_lastLED  = max;

@@ -85,9 +85,7 @@ namespace FennoVex.elements
     /// </summary>
     public Layer GetLayerByID(int id)
     {
-      var l = this.First(ly => ly.ID == id);
-
-      return l;
+      return this.First(ly => ly.ID == id);
     }
 
     public void Reset()

@@ -56,8 +56,7 @@ namespace FennoVex.gui
                                                        // built pair selects the list item whose key is the
                                                        // element's name and whose value is this element. If
                                                        // no item has that exact key, nothing is selected.
-                                                       KeyValuePair<string, Element> pair = new KeyValuePair<string, Element>(elem.Name,elem);
-	                                                   table.lv.SelectedItem = pair;
+	                                                   table.lv.SelectedItem = new KeyValuePair<string, Element>(elem.Name,elem);
 	                                               }
 	                                           };
 	        SelectedElementProperty.OverrideMetadata(typeof(ElementTable), metadata);

@@ -26,14 +26,13 @@ namespace FennoVex.gui
 
 		public PrintingOptions SelectedPrintingOptions {
 			get {
-				PrintingOptions po = new PrintingOptions() {
+				return new PrintingOptions() {
 					Colored = rbAppearanceCol.IsChecked == true,
 					WithLinks = cbWithLinks.IsChecked == true,
 					WithLEDs = cbWithLEDs.IsChecked == true,
 					WithFixedAddresses = cbWithFixedAddress.IsChecked == true,
 					WithBackgroundImage = cbWithBGImage.IsChecked == true
 				};
-				return po;
 			}
 		}
 

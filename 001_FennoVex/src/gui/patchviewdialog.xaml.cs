@@ -82,8 +82,7 @@ namespace FennoVex.gui
                     }
 
                     //Item wird einsortiert bzw. ggf. ersetzt
-                    SortDescription sdNew = new SortDescription(prop, ListSortDirection.Ascending);
-                    dataView.SortDescriptions.Insert(0, sdNew);
+                    dataView.SortDescriptions.Insert(0, new SortDescription(prop, ListSortDirection.Ascending));
 
                 }
                 dataView.Refresh();

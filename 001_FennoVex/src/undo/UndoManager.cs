@@ -97,8 +97,7 @@ namespace FennoVex.undo
             // redo can return to it.
             if (_currentStep == null)
             {
-                UndoSet initialSet = new UndoSet(undoSet.Name, _model.CreateCopy());
-                _redoSteps.Push(initialSet);
+                _redoSteps.Push(new UndoSet(undoSet.Name, _model.CreateCopy()));
             }
             else
             {

@@ -35,8 +35,7 @@ namespace FennoVex.gui.converter
                 return DependencyProperty.UnsetValue;
             else if ((bool)value)
             {
-                object enumParam = Enum.Parse(targetType, param); // create enum object of parameter
-                return enumParam;
+                return Enum.Parse(targetType, param); // create enum object of parameter
             }
             else
                 return DependencyProperty.UnsetValue;

@@ -35,8 +35,7 @@ namespace FennoVex.gui.definitions
             {
                 // A missing resource key yields a null style, which falls back to the default item
                 // style.
-                Style style = eDefinitionsListBox.Resources["STY_ListBoxItem_Select"] as Style;
-                eDefinitionsListBox.ItemContainerStyle = style;
+                eDefinitionsListBox.ItemContainerStyle = eDefinitionsListBox.Resources["STY_ListBoxItem_Select"] as Style;
             }
             else
             {
@@ -97,7 +96,7 @@ namespace FennoVex.gui.definitions
                         // definition ID.
                         string dragDropData = "#USED#" + viewModel.ID;
                         DataObject data = new DataObject(DataFormats.Text, dragDropData);
-                        DragDropEffects de = DragDrop.DoDragDrop(this, data, DragDropEffects.Move);
+                        DragDrop.DoDragDrop(this, data, DragDropEffects.Move);
                         isDragging = false;
                     }
                 }

@@ -115,7 +115,7 @@ namespace FennoVex.gui.definitions {
                         DataObject data = new DataObject(DataFormats.Text, dataString);
                         // DoDragDrop blocks until the drop finishes, so the flag is reset only
                         // afterwards.
-                        DragDropEffects de = DragDrop.DoDragDrop(this, data, DragDropEffects.Move);
+                        DragDrop.DoDragDrop(this, data, DragDropEffects.Move);
 
                         isDragging = false;
                     }

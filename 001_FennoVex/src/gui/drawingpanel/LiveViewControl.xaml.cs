@@ -76,8 +76,7 @@ namespace FennoVex.gui.drawingpanel {
 			set {
 				if (_video.Source != null && _video.NaturalDuration.HasTimeSpan) {
 					// For example, 0.5 of a 120 s clip seeks to 60 s.
-					var newTime = TimeSpan.FromMilliseconds(_video.NaturalDuration.TimeSpan.TotalMilliseconds * value);
-					_video.Position = newTime;
+					_video.Position = TimeSpan.FromMilliseconds(_video.NaturalDuration.TimeSpan.TotalMilliseconds * value);
 				}
 			}
 		}

@@ -115,13 +115,9 @@ namespace FennoVex.gui.drawingpanel
             // now process all elements
             foreach (ElementComponent e in _model.Components)
             {
-                Element el;
-
                 if (e is Element)
                 {
-                    el = (Element)e;
-
-                    createVisual(el);
+                    createVisual((Element)e);
                 }
                 else if (e is ElementGroup)
                 {
@@ -129,9 +125,7 @@ namespace FennoVex.gui.drawingpanel
                     // top-level elements.
                     foreach (Element eIg in ((ElementGroup)e).Elements)
                     {
-                        el = eIg;
-
-                        createVisual(el);
+                        createVisual(eIg);
                     }                    
                 }
             }

@@ -127,8 +127,7 @@ namespace FennoVex.gui.drawingpanel
             // fail because it already has a parent.
             foreach (DrawingVisual v in elementList)
             {
-                drVisual = v;
-                this.RemoveVisualChild(drVisual);
+                this.RemoveVisualChild(v);
             }
             elementList.Clear();
 
