@@ -131,11 +131,10 @@ namespace FennoVex
         {
 
             #region setup invalid dmx brush
-            // Diagonal white to red to white band; the middle stop repeats the COL_INVALID_DMX
-            // value.
+            // Diagonal white to red to white band; the middle stop is COL_INVALID_DMX.
             GradientStopCollection gsc = new GradientStopCollection();
             gsc.Add(new GradientStop(Colors.White, 0.2));
-            gsc.Add(new GradientStop(Color.FromRgb(180,90,90), 0.5));
+            gsc.Add(new GradientStop(COL_INVALID_DMX, 0.5));
             gsc.Add(new GradientStop(Colors.White, 0.8));
             LinearGradientBrush lgb = new LinearGradientBrush(gsc, new Point(0, 0), new Point(1, 1)); // create brush
             DMX_INVALID_BRUSH = lgb.GetAsFrozen () as Brush;

@@ -68,8 +68,8 @@ namespace FennoVex
         //DMX summaries:
 
         private int[] _dmxChannelsElementCount = new int[(Constants.MAX_UNIVERSE + 1) * 512 + 1];
-        private bool[] _dmxUniversesMoreElements = new bool[512 * 5];
-        private bool[] _dmxUniversesUsed = new bool[512 * 5];
+        private bool[] _dmxUniversesMoreElements = new bool[Constants.MAX_UNIVERSE + 1];
+        private bool[] _dmxUniversesUsed = new bool[Constants.MAX_UNIVERSE + 1];
 
         // selection
         private SelectionElementComponentList _selectedComponents;

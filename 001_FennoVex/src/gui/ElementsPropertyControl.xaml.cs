@@ -21,7 +21,7 @@ namespace FennoVex.gui {
         public ElementsPropertyControl() {
             InitializeComponent();
 
-            nudUniverse.Maximum = 2559;
+            nudUniverse.Maximum = Constants.MAX_UNIVERSE;
             
             _addressDepProp = DependencyPropertyDescriptor.FromProperty(IntegerNumericUpDown.ValueProperty, typeof(IntegerNumericUpDown));
             _addressChangedHandler = new EventHandler(AddressValueChanged);
@@ -72,7 +72,7 @@ namespace FennoVex.gui {
             if (enable) {
                 // Fixed mode limits the universe to 2559 and the channel to 512. Relative mode
                 // uses the larger limits below, and the boxes are read-only.
-                nudUniverse.Maximum = 2559;
+                nudUniverse.Maximum = Constants.MAX_UNIVERSE;
                 nudChannel.Maximum = 512;
             }
             else {

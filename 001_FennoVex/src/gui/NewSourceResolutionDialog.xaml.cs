@@ -40,13 +40,13 @@ namespace FennoVex.gui
             this.InitializeComponent();
             // The lower bound of 0.01 keeps scale positive, so computed screen sizes never become
             // zero or negative.
-            this.nudScaleX.Minimum = 0.01;
-            this.nudScaleX.Step = 1d;
-            this.nudScaleX.Maximum = 200.0;
+            this.nudScaleX.Minimum = Constants.RESOLUTION_SCALE_MIN;
+            this.nudScaleX.Step = Constants.RESOLUTION_SCALE_STEP;
+            this.nudScaleX.Maximum = Constants.RESOLUTION_SCALE_MAX;
 
-            this.nudScaleY.Minimum = 0.01;
-            this.nudScaleY.Step = 1d;
-            this.nudScaleY.Maximum = 200.0;
+            this.nudScaleY.Minimum = Constants.RESOLUTION_SCALE_MIN;
+            this.nudScaleY.Step = Constants.RESOLUTION_SCALE_STEP;
+            this.nudScaleY.Maximum = Constants.RESOLUTION_SCALE_MAX;
 
         }
 

@@ -14,13 +14,13 @@ namespace FennoVex.gui
 
             // The minimum of 0.01 keeps the scale factor above zero. Step 1 means the arrow
             // buttons jump by whole units.
-            nudScaleX.Minimum = 0.01;
-            nudScaleX.Step = 1;
-            nudScaleX.Maximum = 200;
+            nudScaleX.Minimum = Constants.RESOLUTION_SCALE_MIN;
+            nudScaleX.Step = Constants.RESOLUTION_SCALE_STEP;
+            nudScaleX.Maximum = Constants.RESOLUTION_SCALE_MAX;
 
-            nudScaleY.Minimum = 0.01;
-            nudScaleY.Step = 1;
-            nudScaleY.Maximum = 200;
+            nudScaleY.Minimum = Constants.RESOLUTION_SCALE_MIN;
+            nudScaleY.Step = Constants.RESOLUTION_SCALE_STEP;
+            nudScaleY.Maximum = Constants.RESOLUTION_SCALE_MAX;
         }
     }
 }

@@ -113,7 +113,7 @@ namespace FennoVex.gui.drawingpanel
                 // square where the vertical ruler sits.
                 for (double pos = _markerStartPos + RulerControl.RULER_THICKNESS; pos < RenderSize.Width; pos += _markerDelta)
                 {
-                    dc.DrawLine(PEN_MARKER, new Point(pos, RulerControl.RULER_THICKNESS), new Point(pos, RulerControl.RULER_THICKNESS - 15));
+                    dc.DrawLine(PEN_MARKER, new Point(pos, RulerControl.RULER_THICKNESS), new Point(pos, RulerControl.RULER_THICKNESS - MARKER_LENGTH));
                     FormattedText tag = new FormattedText(curTagValue.ToString("F2"), CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface("Arial"), 12, BRUSH_TEXT);
                     dc.DrawText(tag, new Point(pos + 4, 7));
                     curTagValue += _tagDelta;
@@ -127,7 +127,7 @@ namespace FennoVex.gui.drawingpanel
                 dc.PushTransform(rt);
                 for (double pos = _markerStartPos; pos < RenderSize.Height; pos += _markerDelta)
                 {
-                    dc.DrawLine(PEN_MARKER, new Point(-pos, RulerControl.RULER_THICKNESS - 15), new Point(-pos, RulerControl.RULER_THICKNESS));
+                    dc.DrawLine(PEN_MARKER, new Point(-pos, RulerControl.RULER_THICKNESS - MARKER_LENGTH), new Point(-pos, RulerControl.RULER_THICKNESS));
                     FormattedText tag = new FormattedText(curTagValue.ToString("F2"), CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface("Arial"), 12, BRUSH_TEXT);
                     dc.DrawText(tag, new Point(-pos+4, 7));
                     curTagValue += _tagDelta;
