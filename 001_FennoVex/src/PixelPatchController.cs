@@ -575,7 +575,7 @@ namespace FennoVex
         {
             // Nothing happens, and no undo step is created, unless the clipboard holds data in the
             // editor's own format.
-            if (Clipboard.ContainsData("S3P Elements"))
+            if (Clipboard.ContainsData(Constants.CLIPBOARD_ID))
             {
                 _undo.CreateStep("Paste");
                 _model.ClipboardPaste();

@@ -1293,7 +1293,7 @@ namespace FennoVex
             {
                 // The payload is raw XML bytes under a custom format name. ClipboardPaste reads
                 // the same name back as a byte array.
-                Clipboard.SetData("S3P Elements", buffer);
+                Clipboard.SetData(Constants.CLIPBOARD_ID, buffer);
             }
             catch(COMException)//happens from time to time, but works with a second try
             {
@@ -1302,7 +1302,7 @@ namespace FennoVex
                 Thread.Sleep(5);
                 try
                 {
-                    Clipboard.SetData("S3P Elements", buffer);
+                    Clipboard.SetData(Constants.CLIPBOARD_ID, buffer);
                 }
                 catch (COMException)
                 { return false; }
@@ -1318,9 +1318,9 @@ namespace FennoVex
         }
         public void ClipboardPaste()
         {
-            if (Clipboard.ContainsData("S3P Elements"))
+            if (Clipboard.ContainsData(Constants.CLIPBOARD_ID))
             {
-                byte[] buffer = Clipboard.GetData("S3P Elements") as byte[];
+                byte[] buffer = Clipboard.GetData(Constants.CLIPBOARD_ID) as byte[];
                 
                 LinkedList<ElementComponent> comps = new LinkedList<ElementComponent>();
                 

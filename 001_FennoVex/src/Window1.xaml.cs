@@ -159,7 +159,7 @@ namespace FennoVex
         private void OpenCmd_Executed(object sender, ExecutedRoutedEventArgs e)
         {
             OpenFileDialog ceOpenDialog = new OpenFileDialog();
-            ceOpenDialog.Filter = "VellaRia PixelPatch|*.s3p";
+            ceOpenDialog.Filter = Constants.PATCH_FILE_DIALOG_FILTER;
             ceOpenDialog.Title = "Choose PixelPatch";
             ceOpenDialog.Multiselect = false;
             ceOpenDialog.InitialDirectory = GlobalVars.PatchDir;
@@ -221,9 +221,9 @@ namespace FennoVex
         {
             SaveFileDialog saveDialog = new SaveFileDialog();
             saveDialog.AddExtension = true;
-            saveDialog.DefaultExt = ".s3p";
+            saveDialog.DefaultExt = Constants.PATCH_FILE_EXTENSION;
             saveDialog.Title = "Save PixelPatch";
-            saveDialog.Filter = "VellaRia PixelPatch|*.s3p";
+            saveDialog.Filter = Constants.PATCH_FILE_DIALOG_FILTER;
             saveDialog.InitialDirectory = GlobalVars.PatchDir;
             var save = saveDialog.ShowDialog(this);
             if (save == true)

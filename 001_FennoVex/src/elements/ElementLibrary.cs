@@ -15,7 +15,7 @@ namespace FennoVex.elements
         public ElementLibrary()
         {
             // uses recursively all xml files from the library path
-            string[] libFiles = Directory.GetFiles(Constants.LIBRARY_PATH, "*.xml", SearchOption.AllDirectories);
+            string[] libFiles = Directory.GetFiles(Constants.LIBRARY_PATH, Constants.ELEMENT_TEMPLATE_FILE_FILTER, SearchOption.AllDirectories);
             foreach (string libFile in libFiles)
             {
                 // A file that fails to parse, or whose ID is already present, is skipped silently,

@@ -51,7 +51,7 @@ namespace FennoVex.streamexport
 
                 // The output name follows the video name, e.g. clip.mp4 becomes clip.s3s in the
                 // stream directory.
-                tbOutput.Text = GlobalVars.StreamDir + Path.DirectorySeparatorChar + Path.GetFileNameWithoutExtension(dlg.FileName) + ".s3s";
+                tbOutput.Text = GlobalVars.StreamDir + Path.DirectorySeparatorChar + Path.GetFileNameWithoutExtension(dlg.FileName) + Constants.STREAM_FILE_EXTENSION;
             }
         }
 
@@ -59,7 +59,7 @@ namespace FennoVex.streamexport
             Microsoft.Win32.SaveFileDialog dlg = new Microsoft.Win32.SaveFileDialog();
 
             dlg.OverwritePrompt = true;
-            dlg.Filter = "VellaRia StreamFile|*.s3s";
+            dlg.Filter = Constants.STREAM_FILE_FILTER;
             dlg.AddExtension = true;
             dlg.InitialDirectory = GlobalVars.StreamDir;
             

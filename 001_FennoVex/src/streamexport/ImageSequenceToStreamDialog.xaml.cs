@@ -31,7 +31,7 @@ namespace FennoVex.streamexport {
 		private void BrowseStreamClick(object sender, RoutedEventArgs e) {
 			SaveFileDialog dlg = new SaveFileDialog();
 			dlg.OverwritePrompt = true;
-			dlg.Filter = "VellaRia StreamFile|*.s3s";
+			dlg.Filter = Constants.STREAM_FILE_FILTER;
 			dlg.AddExtension = true;
 			dlg.InitialDirectory = GlobalVars.StreamDir;
 			if (dlg.ShowDialog() ?? false) {
